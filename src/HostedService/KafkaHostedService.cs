@@ -1,0 +1,153 @@
+using System.Timers;
+using EvreTix.Core.Common;
+using EvreTix.Core.Common.HashHelper;
+using EvreTix.Core.Common.Interface;
+using EvreTix.Core.Common.MessageBroker.Attributes;
+using EvreTix.Core.Common.Options;
+using Confluent.Kafka;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Newtonsoft.Json;
+
+namespace EvreTix.Core.Common.HostedService
+{
+    public class KafkaHostedService<H,P> : IHostedService where H : IConsumerHandler<P> where P : IConsumer
+    {
+        private readonly IServiceProvider _provider;
+        private readonly ILogger<KafkaHostedService<H,P>> _logger;
+        private readonly KafkaOptions _options;
+        private readonly IConfiguration _configuration;
+        private IConsumer<string, string> consumer;
+        private readonly System.Timers.Timer _timer;
+
+        public KafkaHostedService(ILogger<KafkaHostedService<H, P>> logger,
+        IServiceProvider provider, IOptions<KafkaOptions> options, IConfiguration configuration)
+        {
+            _configuration = configuration;
+            _provider = provider ?? throw new ArgumentNullException(nameof(provider));
+            _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+            _options = options.Value;
+            _timer = new System.Timers.Timer() { Enabled = true, AutoReset = false };
+            _timer.Elapsed += ReadMessage;
+        }
+
+        private void ReadMessage(object? sender, ElapsedEventArgs e)
+        {
+            CancellationTokenSource cts = new CancellationTokenSource();
+
+            while (true)
+            {
+                try
+                {
+                    Console.WriteLine($"Kafka > {typeof(H)} > Reading new message from topic.");
+
+                    var consumerResult = consumer.Consume(cts.Token);
+
+                    if (consumerResult.IsPartitionEOF)
+                    {
+                        Console.WriteLine(
+                            $"Reached end of topic {consumerResult.Topic}, partition {consumerResult.Partition}, offset {consumerResult.Offset}.");
+
+                        continue;
+                    }
+
+                    var payload = JsonConvert.DeserializeObject<P>(consumerResult.Message.Value);
+
+                    var validConstructors = (from constructors in typeof(H).GetConstructors()
+                                             where constructors.GetParameters().Length > 0
+                                             orderby constructors.GetParameters().Length descending
+                                             select constructors);
+
+                    var selectedContructor = validConstructors.FirstOrDefault();
+
+                    if (selectedContructor != null)
+                    {
+                        var dependencies = new List<object>();
+
+                        foreach (var param in selectedContructor.GetParameters())
+                        {
+                            dependencies.Add(_provider.GetService(param.ParameterType));
+                        }
+
+                        ((H)Activator.CreateInstance(typeof(H), dependencies.ToArray())).ProcessMessage(new Guid(consumerResult.Message.Key), payload);
+                    }
+                    else
+                    {
+                        ((H)Activator.CreateInstance(typeof(H))).ProcessMessage(new Guid(consumerResult.Message.Key), payload);
+                    }
+                    
+                }
+                catch (ConsumeException ex)
+                {
+                    Console.WriteLine("Consume error: " + ex.Error.Reason);
+                    _logger.LogError("Kafka > {HANDLERNAME} > Consume Error > {TOPIC} > {REASON}", typeof(H), _options.ProjectName, ex.Error.Reason);
+                }
+            }
+        }
+
+        public Task StartAsync(CancellationToken cancellationToken)
+        {
+            var env = _configuration.GetValue<string>("Env");
+            var shortname = _configuration.GetValue<string>("ShortName");
+            var attributes = typeof(P).GetCustomAttributes(typeof(KafkaMessage), false);
+
+            var config = new ConsumerConfig
+            {
+                BootstrapServers = $"{_options.Server}:{_options.Port}",
+                GroupId = _options.GroupId,
+                AutoOffsetReset = AutoOffsetReset.Earliest,
+                AutoCommitIntervalMs = _options.Interval,
+                EnableAutoOffsetStore = true,
+                AllowAutoCreateTopics = true,
+                Debug = "consumer,cgrp,topic,fetch",
+                SecurityProtocol = _options.SecurityProtocol.ToEnum<SecurityProtocol>(),
+                SaslMechanism = SaslMechanism.Plain,
+                SaslUsername= _options.SalsUsername,
+                SaslPassword = _options.SalsPassword
+            };
+            List<string> topics= new List<string>();
+
+            if (attributes == null || attributes.Length == 0)
+            {
+                topics.Add($"{_options.ProjectName}-{env}-{typeof(P).FullName.Replace(".", "-")}");
+            }
+            else
+            {
+                topics.Add($"{_options.ProjectName}-{env}-{((KafkaMessage)attributes[0]).Topic}");
+            }
+
+            consumer = new ConsumerBuilder<string, string>(config)
+                .SetErrorHandler((_, e) => {
+                    Console.WriteLine("Error: " + e.Reason);
+                    _logger.LogError("Kafka > {HANDLERNAME} > {TOPIC} > {REASON}", typeof(P), _options.ProjectName, e.Reason);
+                })
+                .SetPartitionsAssignedHandler((c, topicPartitions) => {
+                    Console.WriteLine("Assigned partitions: " + string.Join(", ", topicPartitions));
+                })
+                .SetPartitionsRevokedHandler((c, partitions) =>
+                {
+                    Console.WriteLine("Revoked partitions: " + string.Join(", ", partitions));
+                    _logger.LogWarning("Kafka > {HANDLERNAME} > {Partitions}", typeof(P), string.Join(", ", partitions));
+                })
+                .Build();
+
+            consumer.Subscribe(topics);
+
+            _timer.Start();
+
+            return Task.CompletedTask;
+        }
+        /// <inheritdoc />
+        public Task StopAsync(CancellationToken cancellationToken)
+        {
+            _timer?.Stop();
+
+            Console.WriteLine("Closing consumer.");
+            _logger.LogWarning("Kafka > {HANDLERNAME} > {REASON}", typeof(P), "Closing consumer");
+            consumer.Close();
+            return Task.CompletedTask;
+        }
+    }
+}

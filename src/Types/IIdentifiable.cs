@@ -1,0 +1,9 @@
+namespace EvreTix.Core.Common.Types;
+
+/// <summary>
+/// Entities identified by a Guid.
+/// </summary>
+public interface IIdentifiable
+{
+    Guid Id { get; }
+}

@@ -1,0 +1,55 @@
+// A short ASP.NET Core host doing the host's part for the library's hosted pieces.
+using System.Net;
+using System.Security.Claims;
+using System.Text;
+using EvreTix.Core.Common;
+using EvreTix.Core.Common.Authentication;
+using EvreTix.Core.Common.ErrorTracing;
+using EvreTix.Core.Common.Exceptions;
+using EvreTix.Core.Common.Options;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.IdentityModel.Tokens;
+
+var builder = WebApplication.CreateBuilder(args);
+MethodExtensions.Configuration = builder.Configuration;
+
+builder.Services.AddControllersWithViews()
+    .AddApplicationPart(typeof(StandardResponse).Assembly)
+    .AddNewtonsoftJson();
+builder.Services.AddApiVersioning().AddMvc();
+builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
+{
+    var jwt = builder.Configuration.GetOptions<JwtOptions>("Jwt");
+    options.MapInboundClaims = false;
+    options.TokenValidationParameters = new TokenValidationParameters
+    {
+        ValidateIssuer = false,
+        ValidateAudience = false,
+        RoleClaimType = "role",
+        IssuerSigningKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(jwt.SecretKey))
+    };
+});
+builder.Services.AddAuthorization();
+builder.Services.AddHttpClient();
+builder.Services.Configure<ErrorTracingOptions>(builder.Configuration.GetSection("ErrorTracing"));
+builder.Services.AddSingleton<IErrorTracingService, ErrorTracingService>();
+builder.Services.Configure<OAuthOptions>(builder.Configuration.GetSection("OAuth"));
+
+var app = builder.Build();
+app.UseExceptionHandler("/error-local-development");
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapControllers();
+
+app.MapGet("/token", (string user, string role) =>
+    Jwt.GenerateToken(user, new Dictionary<string, string> { { "role", role } }));
+app.MapGet("/admin", [AdminAuth] () => "admin");
+app.MapGet("/user", [UserAuth] () => "user");
+app.MapGet("/fail/{status:int}", (int status) =>
+{
+    throw new HttpResponseException(new HttpResponseMessage((HttpStatusCode)status) { ReasonPhrase = "Failed on purpose" });
+});
+
+app.Run();
+
+public partial class Program { }

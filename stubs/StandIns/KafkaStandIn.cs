@@ -1,0 +1,7 @@
+// Stand-in placeholder: KafkaStandIn (to be filled).
+namespace StandIns;
+
+public class KafkaStandIn : BackgroundService
+{
+    protected override Task ExecuteAsync(CancellationToken stoppingToken) => Task.CompletedTask;
+}

@@ -34,3 +34,17 @@ internal class EmailGatewayResponse
     public string TechErrDesc { get; set; }
     public int Success { get; set; }
 }
+
+public class Attachment
+{
+    public string Name { get; set; }
+    public byte[] Content { get; set; }
+}
+
+internal class EmailGatewayRequest
+{
+    public string To { get; set; }
+    public string Subject { get; set; }
+    public string Body { get; set; }
+    public bool IsBodyHtml { get; set; }
+}

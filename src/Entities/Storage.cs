@@ -30,3 +30,12 @@ public class StorageResponse
     public string? Message { get; set; }
     public List<StorageItem>? Items { get; set; }
 }
+
+public class StorageItem
+{
+    public string Url { get; set; }
+    public string Name { get; set; }
+    public byte[]? Content { get; set; }
+    public Stream? ContentStream { get; set; }
+    public string? ContentType { get; set; }
+}

@@ -6,6 +6,7 @@ using EvreTix.Core.Common;
 using EvreTix.Core.Common.Authentication;
 using EvreTix.Core.Common.ErrorTracing;
 using EvreTix.Core.Common.Exceptions;
+using EvreTix.Core.Common.OAuth;
 using EvreTix.Core.Common.Options;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
@@ -34,6 +35,10 @@ builder.Services.AddHttpClient();
 builder.Services.Configure<ErrorTracingOptions>(builder.Configuration.GetSection("ErrorTracing"));
 builder.Services.AddSingleton<IErrorTracingService, ErrorTracingService>();
 builder.Services.Configure<OAuthOptions>(builder.Configuration.GetSection("OAuth"));
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddTransient<IOAuthValidator, GoogleOAuthValidator>();
+builder.Services.AddTransient<IOAuthValidator, AppleOAuthValidator>();
+builder.Services.AddTransient<IOAuthStrategy, OAuthStrategy>();
 
 var app = builder.Build();
 app.UseExceptionHandler("/error-local-development");
@@ -47,6 +52,10 @@ app.MapGet("/admin", [AdminAuth] () => "admin");
 app.MapGet("/user", [UserAuth] () => "user");
 app.MapGet("/fail/{status:int}", (int status) =>
 {
+    if (status == 0)
+    {
+        throw new InvalidOperationException("A status is required");
+    }
     throw new HttpResponseException(new HttpResponseMessage((HttpStatusCode)status) { ReasonPhrase = "Failed on purpose" });
 });
 

@@ -201,6 +201,9 @@ public class AWSStorageService : IStorageService
         return this;
     }
 
+    public IStorageService LoadOption(AzureStorageOptions option = null) => throw new NotSupportedException();
+    public IStorageService LoadOption(OSSOptions option = null) => throw new NotSupportedException();
+
     public async Task<StorageResponse> UploadAsync(UploadStorageEntity item)
     {
         string url = null;

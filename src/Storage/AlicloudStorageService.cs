@@ -177,6 +177,9 @@ public class AlicloudStorageService : IStorageService
         return this;
     }
 
+    public IStorageService LoadOption(AWSOptions option = null) => throw new NotSupportedException();
+    public IStorageService LoadOption(AzureStorageOptions option = null) => throw new NotSupportedException();
+
     public async Task<StorageResponse> UploadAsync(UploadStorageEntity item)
     {
         var response = new StorageResponse();

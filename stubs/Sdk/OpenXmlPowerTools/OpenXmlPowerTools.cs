@@ -4,6 +4,9 @@ using System.Xml.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using SkiaSharp;
+using A = DocumentFormat.OpenXml.Drawing;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace OpenXmlPowerTools
 {
@@ -35,7 +38,6 @@ namespace OpenXmlPowerTools
         public static readonly XName src = "src";
         public static readonly XName alt = "alt";
         public static readonly XName style = "style";
-        public static readonly XName @class = "class";
         public static readonly XName charset = "charset";
     }
 
@@ -62,9 +64,9 @@ namespace OpenXmlPowerTools
     {
         public string PageTitle { get; set; }
         public string AdditionalCss { get; set; }
+        // Accepted for the callers' sake; this plain converter writes no CSS classes and restricts nothing.
         public bool FabricateCssClasses { get; set; }
         public string CssClassPrefix { get; set; }
-        // Accepted for the callers' sake; this plain converter restricts neither.
         public bool RestrictToSupportedLanguages { get; set; }
         public bool RestrictToSupportedNumberingFormats { get; set; }
         public Func<ImageInfo, XElement> ImageHandler { get; set; }
@@ -74,7 +76,79 @@ namespace OpenXmlPowerTools
     {
         public static XElement ConvertToHtml(WordprocessingDocument doc, WmlToHtmlConverterSettings settings)
         {
-            throw new NotImplementedException();
+            var main = doc.MainDocumentPart;
+            return new XElement(Xhtml.html,
+                new XElement(Xhtml.head,
+                    new XElement(Xhtml.meta, new XAttribute(NoNamespace.charset, "UTF-8")),
+                    new XElement(Xhtml.title, settings.PageTitle ?? ""),
+                    new XElement(Xhtml.style, settings.AdditionalCss ?? "")),
+                new XElement(Xhtml.body, main.Document.Body.Elements().SelectMany(e => Blocks(main, e, settings))));
+        }
+
+        private static IEnumerable<XElement> Blocks(MainDocumentPart main, OpenXmlElement element, WmlToHtmlConverterSettings settings)
+        {
+            if (element is W.Paragraph)
+            {
+                // Empty content keeps an element open-and-closed, which an HTML parser needs for p, td and title.
+                var p = new XElement(Xhtml.p, "");
+                foreach (var e in element.Descendants().Where(e => e is W.Text || e is W.TabChar || e is W.Break || e is W.Drawing))
+                {
+                    if (e is W.Text)
+                    {
+                        p.Add(e.InnerText);
+                    }
+                    else if (e is W.TabChar)
+                    {
+                        p.Add("\t");
+                    }
+                    else if (e is W.Break)
+                    {
+                        p.Add(new XElement(Xhtml.br));
+                    }
+                    else
+                    {
+                        p.Add(Image(main, (W.Drawing)e, settings));
+                    }
+                }
+                return new[] { p };
+            }
+            if (element is W.Table)
+            {
+                return new[]
+                {
+                    new XElement(Xhtml.table, element.Elements<W.TableRow>().Select(row =>
+                        new XElement(Xhtml.tr, row.Elements<W.TableCell>().Select(cell =>
+                            new XElement(Xhtml.td, "", cell.Elements().SelectMany(e => Blocks(main, e, settings)))))))
+                };
+            }
+            // Containers such as content controls hold paragraphs and tables of their own.
+            return element.Elements().SelectMany(e => Blocks(main, e, settings));
+        }
+
+        private static XElement Image(MainDocumentPart main, W.Drawing drawing, WmlToHtmlConverterSettings settings)
+        {
+            var blip = drawing.Descendants<A.Blip>().FirstOrDefault();
+            if (blip?.Embed == null || settings.ImageHandler == null || !(main.GetPartById(blip.Embed) is ImagePart part))
+            {
+                return null;
+            }
+            var info = new ImageInfo
+            {
+                ContentType = part.ContentType,
+                AltText = drawing.Descendants<DW.DocProperties>().FirstOrDefault()?.Description
+            };
+            using (var stream = part.GetStream())
+            {
+                // Null when SkiaSharp can't decode the picture; the handler decides what to do then.
+                info.SKBitmap = SKBitmap.Decode(stream);
+            }
+            var extent = drawing.Descendants<DW.Extent>().FirstOrDefault();
+            if (extent?.Cx != null && extent.Cy != null)
+            {
+                // Extents are in EMU, 914400 to the inch.
+                info.ImgStyleAttribute = new XAttribute(NoNamespace.style, FormattableString.Invariant($"width: {extent.Cx.Value / 914400.0:0.###}in; height: {extent.Cy.Value / 914400.0:0.###}in"));
+            }
+            return settings.ImageHandler(info);
         }
     }
 }

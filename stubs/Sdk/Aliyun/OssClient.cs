@@ -146,18 +146,148 @@ public class AbortMultipartUploadRequest
 
 public class OssClient
 {
-    public OssClient(string endpoint, string accessKeyId, string accessKeySecret)
+    private class Upload
     {
+        public string BucketName;
+        public string Key;
+        public SortedDictionary<int, byte[]> Parts = new SortedDictionary<int, byte[]>();
     }
 
-    public IEnumerable<Bucket> ListBuckets() => throw new NotImplementedException();
-    public void CreateBucket(CreateBucketRequest request) => throw new NotImplementedException();
-    public InitiateMultipartUploadResult InitiateMultipartUpload(InitiateMultipartUploadRequest request) => throw new NotImplementedException();
-    public UploadPartResult UploadPart(UploadPartRequest request) => throw new NotImplementedException();
-    public CompleteMultipartUploadResult CompleteMultipartUpload(CompleteMultipartUploadRequest request) => throw new NotImplementedException();
-    public void AbortMultipartUpload(AbortMultipartUploadRequest request) => throw new NotImplementedException();
-    public void ModifyObjectMeta(string bucketName, string key, ObjectMetadata metadata) => throw new NotImplementedException();
-    public OssObject GetObject(string bucketName, string key) => throw new NotImplementedException();
-    public ObjectListing ListObjects(string bucketName) => throw new NotImplementedException();
-    public void DeleteObject(string bucketName, string key) => throw new NotImplementedException();
+    private class Store
+    {
+        public Dictionary<string, Dictionary<string, (byte[] Data, ObjectMetadata Metadata)>> Buckets = new();
+        public Dictionary<string, Upload> Uploads = new();
+    }
+
+    private static readonly Dictionary<string, Store> _stores = new Dictionary<string, Store>();
+    private readonly Store _store;
+
+    public OssClient(string endpoint, string accessKeyId, string accessKeySecret)
+    {
+        lock (_stores)
+        {
+            if (!_stores.TryGetValue(endpoint, out _store))
+            {
+                _stores[endpoint] = _store = new Store();
+            }
+        }
+    }
+
+    public IEnumerable<Bucket> ListBuckets()
+    {
+        lock (_store)
+        {
+            return _store.Buckets.Keys.Select(name => new Bucket { Name = name }).ToList();
+        }
+    }
+
+    public void CreateBucket(CreateBucketRequest request)
+    {
+        lock (_store)
+        {
+            if (!_store.Buckets.TryAdd(request.BucketName, new()))
+            {
+                throw new InvalidOperationException("BucketAlreadyExists: " + request.BucketName);
+            }
+        }
+    }
+
+    public InitiateMultipartUploadResult InitiateMultipartUpload(InitiateMultipartUploadRequest request)
+    {
+        lock (_store)
+        {
+            BucketOf(request.BucketName);
+            var uploadId = Guid.NewGuid().ToString("N");
+            _store.Uploads[uploadId] = new Upload { BucketName = request.BucketName, Key = request.Key };
+            return new InitiateMultipartUploadResult { UploadId = uploadId };
+        }
+    }
+
+    public UploadPartResult UploadPart(UploadPartRequest request)
+    {
+        var data = new byte[request.PartSize ?? 0];
+        request.InputStream.ReadExactly(data);
+        lock (_store)
+        {
+            UploadOf(request.BucketName, request.Key, request.UploadId).Parts[request.PartNumber.Value] = data;
+        }
+        return new UploadPartResult { PartETag = new PartETag(request.PartNumber.Value, Convert.ToHexString(System.Security.Cryptography.MD5.HashData(data))) };
+    }
+
+    public CompleteMultipartUploadResult CompleteMultipartUpload(CompleteMultipartUploadRequest request)
+    {
+        lock (_store)
+        {
+            var upload = UploadOf(request.BucketName, request.Key, request.UploadId);
+            var joined = new MemoryStream();
+            foreach (var partETag in request.PartETags.OrderBy(x => x.PartNumber))
+            {
+                if (!upload.Parts.TryGetValue(partETag.PartNumber, out var part) || Convert.ToHexString(System.Security.Cryptography.MD5.HashData(part)) != partETag.ETag)
+                {
+                    throw new InvalidOperationException("InvalidPart: part " + partETag.PartNumber + " was not uploaded or its ETag differs");
+                }
+                joined.Write(part);
+            }
+            _store.Buckets[request.BucketName][request.Key] = (joined.ToArray(), new ObjectMetadata { ContentLength = joined.Length });
+            _store.Uploads.Remove(request.UploadId);
+            return new CompleteMultipartUploadResult { BucketName = request.BucketName, Key = request.Key };
+        }
+    }
+
+    public void AbortMultipartUpload(AbortMultipartUploadRequest request)
+    {
+        lock (_store)
+        {
+            UploadOf(request.BucketName, request.Key, request.UploadId);
+            _store.Uploads.Remove(request.UploadId);
+        }
+    }
+
+    public void ModifyObjectMeta(string bucketName, string key, ObjectMetadata metadata)
+    {
+        lock (_store)
+        {
+            var bucket = BucketOf(bucketName);
+            var data = ObjectOf(bucket, key).Data;
+            bucket[key] = (data, new ObjectMetadata { ContentType = metadata.ContentType, ContentLength = data.Length, ContentDisposition = metadata.ContentDisposition, CacheControl = metadata.CacheControl });
+        }
+    }
+
+    public OssObject GetObject(string bucketName, string key)
+    {
+        lock (_store)
+        {
+            var stored = ObjectOf(BucketOf(bucketName), key);
+            return new OssObject { Key = key, Content = new MemoryStream(stored.Data, false), Metadata = stored.Metadata };
+        }
+    }
+
+    public ObjectListing ListObjects(string bucketName)
+    {
+        lock (_store)
+        {
+            var listing = new ObjectListing();
+            listing.ObjectSummaries.AddRange(BucketOf(bucketName).Keys.Order(StringComparer.Ordinal).Select(key => new OssObjectSummary { Key = key }));
+            return listing;
+        }
+    }
+
+    public void DeleteObject(string bucketName, string key)
+    {
+        lock (_store)
+        {
+            var bucket = BucketOf(bucketName);
+            ObjectOf(bucket, key);
+            bucket.Remove(key);
+        }
+    }
+
+    private Dictionary<string, (byte[] Data, ObjectMetadata Metadata)> BucketOf(string bucketName)
+        => _store.Buckets.TryGetValue(bucketName ?? "", out var bucket) ? bucket : throw new InvalidOperationException("NoSuchBucket: The specified bucket does not exist: " + bucketName);
+
+    private static (byte[] Data, ObjectMetadata Metadata) ObjectOf(Dictionary<string, (byte[] Data, ObjectMetadata Metadata)> bucket, string key)
+        => bucket.TryGetValue(key ?? "", out var stored) ? stored : throw new InvalidOperationException("NoSuchKey: The specified key does not exist: " + key);
+
+    private Upload UploadOf(string bucketName, string key, string uploadId)
+        => _store.Uploads.TryGetValue(uploadId ?? "", out var upload) && upload.BucketName == bucketName && upload.Key == key ? upload : throw new InvalidOperationException("NoSuchUpload: The specified upload does not exist: " + uploadId);
 }

@@ -76,7 +76,7 @@ namespace EvreTix.Core.Common.Cache
                 throw;
             }
 
-            var saved = await db.StringSetAsync(data.Key, valueToCache, data.Expiry, data.Expiry.HasValue);
+            var saved = await db.StringSetAsync(data.Key, valueToCache, data.Expiry, false);
             // Holds Redis's report of whether the set succeeded.
             data.IsCached = saved;
 

@@ -48,7 +48,8 @@ namespace EvreTix.Core.Common.PDFEngine
             currentRun?.Remove();
             fieldCodeRun?.Remove();
 
-            sibiling?.Remove();
+            // The field's end run follows the result run, or a separate closing » run.
+            (separateRun?.InnerText == "»" ? sibiling : separateRun)?.Remove();
 
             // When the result run shows the «name» placeholder, the field-begin run is removed;
             // otherwise a separate closing » run is removed instead.

@@ -63,7 +63,7 @@ namespace EvreTix.Core.Common.PDFEngine
                 {
                     // The view is looked up by path under ~/Views, so viewName must include the
                     // file name with its extension, for example "Reports/Invoice.cshtml".
-                    var viewResult = _razorViewEngine.FindView(actionContext, $"~/Views/{viewName}", false);
+                    var viewResult = _razorViewEngine.GetView(null, $"~/Views/{viewName}", false);
                     if (viewResult.View == null)
                     {
                         throw new ArgumentNullException($"{viewName} does not match any available view");

@@ -68,8 +68,8 @@ namespace EvreTix.Core.Common.DevOps
                 var epic = await GenerateWorkItem(client, _option.Value.EpicTitle, DevOpsItemType.Epic);
                 var featureWeb = await GenerateWorkItem(client, _option.Value.FeatureWebTitle, DevOpsItemType.Feature, epic.Url);
                 var featureApp = await GenerateWorkItem(client, _option.Value.FeatureAppTitle, DevOpsItemType.Feature, epic.Url);
-                await GenerateWorkItem(client, _option.Value.UserStoryWebTitle, DevOpsItemType.UserStory, featureApp.Url);
-                await GenerateWorkItem(client, _option.Value.UserStoryAppTitle, DevOpsItemType.UserStory, featureWeb.Url);
+                await GenerateWorkItem(client, _option.Value.UserStoryWebTitle, DevOpsItemType.UserStory, featureWeb.Url);
+                await GenerateWorkItem(client, _option.Value.UserStoryAppTitle, DevOpsItemType.UserStory, featureApp.Url);
             }
             else
             {
@@ -100,12 +100,11 @@ namespace EvreTix.Core.Common.DevOps
                 // Create if it's not exist
                 if (workitems.WorkItems.Count() == 0)
                 {
-                    // Both features are linked to the href of the epic's "parent" link, so the
-                    // epic must already have a "parent" relation.
-                    var featureWeb = await GenerateWorkItem(client, _option.Value.FeatureWebTitle, DevOpsItemType.Feature, epics.FirstOrDefault().Links.Links.FirstOrDefault(x => x.Key == "parent").Value.Href);
-                    var featureApp = await GenerateWorkItem(client, _option.Value.FeatureAppTitle, DevOpsItemType.Feature, epics.FirstOrDefault().Links.Links.FirstOrDefault(x => x.Key == "parent").Value.Href);
-                    await GenerateWorkItem(client, _option.Value.UserStoryWebTitle, DevOpsItemType.UserStory, featureApp.Url);
-                    await GenerateWorkItem(client, _option.Value.UserStoryAppTitle, DevOpsItemType.UserStory, featureWeb.Url);
+                    // Both features go under the epic, as in the first branch.
+                    var featureWeb = await GenerateWorkItem(client, _option.Value.FeatureWebTitle, DevOpsItemType.Feature, epics.FirstOrDefault().Url);
+                    var featureApp = await GenerateWorkItem(client, _option.Value.FeatureAppTitle, DevOpsItemType.Feature, epics.FirstOrDefault().Url);
+                    await GenerateWorkItem(client, _option.Value.UserStoryWebTitle, DevOpsItemType.UserStory, featureWeb.Url);
+                    await GenerateWorkItem(client, _option.Value.UserStoryAppTitle, DevOpsItemType.UserStory, featureApp.Url);
                 }
             }
         }
@@ -902,9 +901,8 @@ namespace EvreTix.Core.Common.DevOps
 
                 var userstory = await GetUserStory(client, feature, request.SourceIssue);
 
-                // The new bug's link target is the href of the user story's "parent" link, which
-                // is read from the relations loaded by GetUserStory.
-                resp.Item = await GenerateWorkItem(client, request, userstory.Links.Links.FirstOrDefault(x => x.Key == "parent").Value.Href);
+                // The new bug is filed under the user story, where ListItems looks for bugs.
+                resp.Item = await GenerateWorkItem(client, request, userstory.Url);
 
             }
             catch (Exception ex)

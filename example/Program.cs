@@ -8,6 +8,7 @@ using EvreTix.Core.Common.ErrorTracing;
 using EvreTix.Core.Common.Exceptions;
 using EvreTix.Core.Common.OAuth;
 using EvreTix.Core.Common.Options;
+using EvreTix.Core.Common.PDFEngine;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
 
@@ -32,6 +33,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
 });
 builder.Services.AddAuthorization();
 builder.Services.AddHttpClient();
+builder.Services.AddScoped<IPDFService, PDFService>();
 builder.Services.Configure<ErrorTracingOptions>(builder.Configuration.GetSection("ErrorTracing"));
 builder.Services.AddSingleton<IErrorTracingService, ErrorTracingService>();
 builder.Services.Configure<OAuthOptions>(builder.Configuration.GetSection("OAuth"));
@@ -50,6 +52,8 @@ app.MapGet("/token", (string user, string role) =>
     Jwt.GenerateToken(user, new Dictionary<string, string> { { "role", role } }));
 app.MapGet("/admin", [AdminAuth] () => "admin");
 app.MapGet("/user", [UserAuth] () => "user");
+app.MapGet("/report", async (IPDFService pdf, string customer) => Results.File(await pdf.ConvertHtmlToByte(
+    await pdf.GenerateHTMLByView("Report.cshtml", new Dictionary<string, string> { { "Customer", customer } })), "application/pdf"));
 app.MapGet("/fail/{status:int}", (int status) =>
 {
     if (status == 0)

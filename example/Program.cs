@@ -18,7 +18,7 @@ MethodExtensions.Configuration = builder.Configuration;
 builder.Services.AddControllersWithViews()
     .AddApplicationPart(typeof(StandardResponse).Assembly)
     .AddNewtonsoftJson();
-builder.Services.AddApiVersioning().AddMvc();
+builder.Services.AddApiVersioning(options => options.AssumeDefaultVersionWhenUnspecified = true).AddMvc();
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
 {
     var jwt = builder.Configuration.GetOptions<JwtOptions>("Jwt");

@@ -63,8 +63,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi
             lock (_lock)
             {
                 var item = Find(project, id);
-                var revision = item.Revisions.Select((r, i) => (r.Fields, r.Relations, Rev: i + 1))
-                    .LastOrDefault(r => asOf == null || (DateTime)r.Fields["System.ChangedDate"] <= asOf);
+                var revision = item.Revisions.LastOrDefault(r => asOf == null || (DateTime)r.Fields["System.ChangedDate"] <= asOf);
                 if (revision.Fields == null)
                 {
                     throw Fail(HttpStatusCode.NotFound, $"Work item {id} does not exist at {asOf:O}.");
@@ -78,7 +77,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi
                 return new WorkItem
                 {
                     Id = item.Id,
-                    Rev = revision.Rev,
                     Url = item.Url,
                     Fields = revision.Fields.Where(f => wanted == null || wanted.Contains(f.Key)).ToDictionary(f => f.Key, f => f.Value),
                     Relations = (expand ?? WorkItemExpand.None).HasFlag(WorkItemExpand.Relations) ? revision.Relations.Select(Copy).ToList() : null,
@@ -160,7 +158,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi
             lock (_lock)
             {
                 var comments = FindByGuid(project, workItemId).Comments
-                    .Select(c => new Comment { Id = c.Id, WorkItemId = c.WorkItemId, Text = c.Text, CreatedDate = c.CreatedDate }).ToList();
+                    .Select(c => new Comment { Id = c.Id, Text = c.Text, CreatedDate = c.CreatedDate }).ToList();
                 return new CommentList { TotalCount = comments.Count, Comments = comments };
             }
         }
@@ -170,9 +168,9 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi
             if (string.IsNullOrEmpty(text)) { throw Fail(HttpStatusCode.BadRequest, "A comment needs text."); }
             lock (_lock)
             {
-                var comment = new Comment { Id = ++_lastCommentId, WorkItemId = workItemId, Text = text, CreatedDate = Now(true) };
+                var comment = new Comment { Id = ++_lastCommentId, Text = text, CreatedDate = Now(true) };
                 FindByGuid(project, workItemId).Comments.Add(comment);
-                return new Comment { Id = comment.Id, WorkItemId = workItemId, Text = text, CreatedDate = comment.CreatedDate };
+                return new Comment { Id = comment.Id, Text = text, CreatedDate = comment.CreatedDate };
             }
         }
 

@@ -41,7 +41,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models
     public class WorkItem
     {
         public int? Id { get; set; }
-        public int? Rev { get; set; }
         public string Url { get; set; }
         public IDictionary<string, object> Fields { get; set; }
         public IList<WorkItemRelation> Relations { get; set; }
@@ -57,7 +56,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models
     public class Comment
     {
         public int Id { get; set; }
-        public int WorkItemId { get; set; }
         public string Text { get; set; }
         public DateTime CreatedDate { get; set; }
     }

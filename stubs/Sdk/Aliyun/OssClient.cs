@@ -4,15 +4,11 @@ namespace Aliyun.OSS;
 
 public enum CannedAccessControlList
 {
-    Default,
-    Private,
-    PublicRead,
-    PublicReadWrite
+    PublicRead
 }
 
 public enum DataRedundancyType
 {
-    LRS,
     ZRS
 }
 
@@ -126,7 +122,6 @@ public class CompleteMultipartUploadRequest
 
 public class CompleteMultipartUploadResult
 {
-    public string BucketName { get; set; }
     public string Key { get; set; }
 }
 
@@ -230,7 +225,7 @@ public class OssClient
             }
             _store.Buckets[request.BucketName][request.Key] = (joined.ToArray(), new ObjectMetadata { ContentLength = joined.Length });
             _store.Uploads.Remove(request.UploadId);
-            return new CompleteMultipartUploadResult { BucketName = request.BucketName, Key = request.Key };
+            return new CompleteMultipartUploadResult { Key = request.Key };
         }
     }
 

@@ -12,6 +12,7 @@ using EvreTix.Core.Common.RestEase;
 using EvreTix.Core.Common.Types;
 using Google.Apis.Auth;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

@@ -133,8 +133,15 @@ public class SqlServerStandIn : BackgroundService
                 if ((status & 0x08) != 0 && _transaction != 0)
                 {
                     // Reset connection (a pooled connection taken again): an open transaction is rolled back.
-                    Execute("ROLLBACK");
                     _transaction = 0;
+                    try
+                    {
+                        Execute("ROLLBACK");
+                    }
+                    catch (SqliteException)
+                    {
+                        // SQLite had already ended it
+                    }
                 }
 
                 var response = new TdsWriter();

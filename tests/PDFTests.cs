@@ -21,7 +21,7 @@ namespace EvreTix.Core.Common.Tests;
 /// <summary>
 /// PDFService: Razor view to HTML (example host), HTML to PDF (Debian's wkhtmltopdf), DOCX templates to HTML, files.
 /// </summary>
-public class PDFTests : IClassFixture<WebApplicationFactory<Program>>
+public class PDFTests : IClassFixture<WebApplicationFactory<Program>>, IDisposable
 {
     private readonly WebApplicationFactory<Program> _factory;
     private readonly string _root = Path.Combine(Path.GetTempPath(), "pdftests-" + Guid.NewGuid().ToString("N"));
@@ -29,6 +29,14 @@ public class PDFTests : IClassFixture<WebApplicationFactory<Program>>
     public PDFTests(WebApplicationFactory<Program> factory)
     {
         _factory = factory;
+    }
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_root))
+        {
+            Directory.Delete(_root, true);
+        }
     }
 
     private PDFService Service() => new(null, null, null, new Env { ContentRootPath = _root }, NullLogger<PDFService>.Instance);

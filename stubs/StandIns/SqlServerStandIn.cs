@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Channels;
 using Microsoft.Data.Sqlite;
 
 namespace StandIns;
@@ -107,29 +108,10 @@ public class SqlServerStandIn : BackgroundService
 
         public async Task RunAsync(CancellationToken stoppingToken)
         {
-            var header = new byte[8];
-            while (true)
+            var messages = Channel.CreateUnbounded<(byte Type, byte Status, byte[] Data)>();
+            _ = ReadMessagesAsync(messages.Writer, stoppingToken);
+            await foreach (var (type, status, data) in messages.Reader.ReadAllAsync(stoppingToken))
             {
-                // A message is one or more packets; the last has the end-of-message status bit.
-                var payload = new MemoryStream();
-                byte type = 0, status = 0;
-                do
-                {
-                    await _stream.ReadExactlyAsync(header, stoppingToken);
-                    if (payload.Length == 0)
-                    {
-                        type = header[0];
-                        status = header[1];
-                    }
-                    var body = new byte[(header[2] << 8 | header[3]) - 8];
-                    await _stream.ReadExactlyAsync(body, stoppingToken);
-                    payload.Write(body);
-                }
-                while ((header[1] & 0x01) == 0);
-                if ((header[1] & 0x02) != 0)
-                {
-                    continue; // the client asked that this message be ignored
-                }
                 if ((status & 0x08) != 0 && _transaction != 0)
                 {
                     // Reset connection (a pooled connection taken again): an open transaction is rolled back.
@@ -146,7 +128,6 @@ public class SqlServerStandIn : BackgroundService
 
                 var response = new TdsWriter();
                 var packetSize = _packetSize;
-                var data = payload.ToArray();
                 try
                 {
                     switch (type)
@@ -180,6 +161,46 @@ public class SqlServerStandIn : BackgroundService
                 }
                 await SendAsync(response.ToArray(), stoppingToken);
                 _packetSize = packetSize;
+            }
+        }
+
+        // Reads the client's messages (one or more packets each, the last with the end-of-message bit) while
+        // the one before runs, so an attention stops a running SQLite statement.
+        private async Task ReadMessagesAsync(ChannelWriter<(byte, byte, byte[])> messages, CancellationToken stoppingToken)
+        {
+            var header = new byte[8];
+            try
+            {
+                while (true)
+                {
+                    var payload = new MemoryStream();
+                    await _stream.ReadExactlyAsync(header, stoppingToken);
+                    var (type, status) = (header[0], header[1]);
+                    while (true)
+                    {
+                        var body = new byte[(header[2] << 8 | header[3]) - 8];
+                        await _stream.ReadExactlyAsync(body, stoppingToken);
+                        payload.Write(body);
+                        if ((header[1] & 0x01) != 0)
+                        {
+                            break;
+                        }
+                        await _stream.ReadExactlyAsync(header, stoppingToken);
+                    }
+                    if ((header[1] & 0x02) != 0)
+                    {
+                        continue; // the client asked that this message be ignored
+                    }
+                    if (type == 0x06)
+                    {
+                        SQLitePCL.raw.sqlite3_interrupt(_db.Handle);
+                    }
+                    await messages.WriteAsync((type, status, payload.ToArray()), stoppingToken);
+                }
+            }
+            catch (Exception)
+            {
+                messages.TryComplete(); // the connection closed or sent what is no TDS: the session ends
             }
         }
 
@@ -339,6 +360,10 @@ public class SqlServerStandIn : BackgroundService
                 }
                 while (reader.NextResult());
                 changed = reader.RecordsAffected;
+            }
+            catch (SqliteException e) when (e.SqliteErrorCode == 9)
+            {
+                // interrupted by an attention, which is answered on its own
             }
             catch (Exception e)
             {

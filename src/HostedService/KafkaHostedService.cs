@@ -21,6 +21,8 @@ namespace EvreTix.Core.Common.HostedService
         private readonly IConfiguration _configuration;
         private IConsumer<string, string> consumer;
         private readonly System.Timers.Timer _timer;
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        private readonly object _reading = new object();
 
         public KafkaHostedService(ILogger<KafkaHostedService<H, P>> logger,
         IServiceProvider provider, IOptions<KafkaOptions> options, IConfiguration configuration)
@@ -30,12 +32,13 @@ namespace EvreTix.Core.Common.HostedService
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
             _options = options.Value;
             _timer = new System.Timers.Timer() { Enabled = true, AutoReset = false };
-            _timer.Elapsed += ReadMessage;
+            _timer.Elapsed += (sender, e) => { lock (_reading) { ReadMessage(sender, e); } };
         }
 
         private void ReadMessage(object? sender, ElapsedEventArgs e)
         {
-            CancellationTokenSource cts = new CancellationTokenSource();
+            // Consume throws OperationCanceledException once StopAsync cancels, which ends the loop.
+            var cts = _cts;
 
             while (true)
             {
@@ -146,7 +149,11 @@ namespace EvreTix.Core.Common.HostedService
 
             Console.WriteLine("Closing consumer.");
             _logger.LogWarning("Kafka > {HANDLERNAME} > {REASON}", typeof(P), "Closing consumer");
-            consumer.Close();
+            _cts.Cancel();
+            lock (_reading)
+            {
+                consumer.Close();
+            }
             return Task.CompletedTask;
         }
     }

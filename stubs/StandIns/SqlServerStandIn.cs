@@ -86,7 +86,7 @@ public class SqlServerStandIn : BackgroundService
 
     private sealed class Session
     {
-        private static readonly Regex _createProcedure = new(@"^\s*CREATE\s+PROC(?:EDURE)?\s+(\S+).*?\bAS\b(.*)$",
+        private static readonly Regex _createProcedure = new(@"^\s*CREATE\s+PROC(?:EDURE)?\s+([^\s(]+).*?\bAS\b(.*)$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex _parameterName = new(@"@\w+");
         private readonly SqlServerStandIn _server;

@@ -6,6 +6,8 @@ using EvreTix.Core.Common;
 using EvreTix.Core.Common.Authentication;
 using EvreTix.Core.Common.ErrorTracing;
 using EvreTix.Core.Common.Exceptions;
+using EvreTix.Core.Common.HostedService;
+using EvreTix.Core.Common.MessageBroker.Producer;
 using EvreTix.Core.Common.OAuth;
 using EvreTix.Core.Common.Options;
 using EvreTix.Core.Common.PDFEngine;
@@ -41,6 +43,9 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.AddTransient<IOAuthValidator, GoogleOAuthValidator>();
 builder.Services.AddTransient<IOAuthValidator, AppleOAuthValidator>();
 builder.Services.AddTransient<IOAuthStrategy, OAuthStrategy>();
+builder.Services.Configure<KafkaOptions>(builder.Configuration.GetSection("Kafka"));
+builder.Services.AddSingleton<IMessageProducer, MessageProducer>();
+builder.Services.AddHostedService<KafkaHostedService<SampleHandler, SampleMessage>>();
 
 var app = builder.Build();
 app.UseExceptionHandler("/error-local-development");
@@ -54,6 +59,8 @@ app.MapGet("/admin", [AdminAuth] () => "admin");
 app.MapGet("/user", [UserAuth] () => "user");
 app.MapGet("/report", async (IPDFService pdf, string customer) => Results.File(await pdf.ConvertHtmlToByte(
     await pdf.GenerateHTMLByView("Report.cshtml", new Dictionary<string, string> { { "Customer", customer } })), "application/pdf"));
+app.MapPost("/messages", async (IMessageProducer producer, string text) =>
+    (await producer.Publish(new SampleMessage { Text = text })).Message.Key);
 app.MapGet("/fail/{status:int}", (int status) =>
 {
     if (status == 0)

@@ -81,9 +81,6 @@ public class MySQLDapperServiceTests
 
         var tran = await db.CreateTransactionAsync();
         var id = await db.InsertAsync<long>($"{t}_add", Parms(new { p_name = "kept" }), tran: tran);
-        // Get and GetAll never join the caller's transaction; GetAsync does.
-        Assert.Null(db.Get<Item>($"{t}_get", Parms(new { p_id = id }), tran: tran));
-        Assert.Empty(db.GetAll<Item>($"SELECT * FROM {t}", CommandType.Text, tran));
         Assert.Equal("kept", (await db.GetAsync<Item>($"{t}_get", Parms(new { p_id = id }), tran: tran)).Name);
         await db.CommitTransactionAsync(tran);
         db.CloseAndDisposeTransaction(tran);
@@ -95,5 +92,24 @@ public class MySQLDapperServiceTests
         db.CloseAndDisposeTransaction(tran);
 
         Assert.Equal("kept", db.GetAll<Item>($"SELECT * FROM {t}", CommandType.Text).Single().Name);
+    }
+
+    [Fact]
+    public async Task GetAndGetAll_JoinTheTransaction_AndAConnectionNameAppliesToOneCall()
+    {
+        using var db = NewService();
+        var t = NewTable(db);
+        db.Insert<long>($"{t}_add", Parms(new { p_name = "committed" }));
+
+        var tran = await db.CreateTransactionAsync();
+        var id = db.Insert<long>($"{t}_add", Parms(new { p_name = "uncommitted" }), tran: tran);
+        Assert.Equal("uncommitted", db.Get<Item>($"{t}_get", Parms(new { p_id = id }), tran: tran).Name);
+        Assert.Equal(2, db.GetAll<Item>($"SELECT * FROM {t}", CommandType.Text, tran).Count);
+        Assert.Single(db.GetAll<Item>($"SELECT * FROM {t} WHERE Id = @id", Parms(new { id }), CommandType.Text, tran));
+        db.CloseAndDisposeTransaction(tran);
+        Assert.Null(db.Get<Item>($"{t}_get", Parms(new { p_id = id })));
+
+        Assert.Equal("information_schema", db.GetAll<string>("SELECT DATABASE()", "Schema", null, CommandType.Text).Single());
+        Assert.Equal("committed", db.GetAll<Item>($"SELECT * FROM {t}", CommandType.Text).Single().Name);
     }
 }

@@ -8,11 +8,6 @@ using System.Data.Common;
 
 namespace EvreTix.Core.Common.DataConnector
 {
-    /// <summary>
-    /// Unlike the other methods, the Get and GetAll overloads always open their own connection and
-    /// pass null as the transaction, so they never see uncommitted changes made in a transaction
-    /// the caller holds.
-    /// </summary>
     public class MySQLDapperService : IMySQLDapperService
     {
         private readonly IConfiguration _config;
@@ -20,8 +15,8 @@ namespace EvreTix.Core.Common.DataConnector
 
         #region Connectionstring
         /// <summary>
-        /// This field is mutable: the GetAll overload that takes a connection string name
-        /// overwrites it, which changes the connection used by every later call on this instance.
+        /// Name of the connection string every call looks up; the GetAll overload that takes a
+        /// name uses that name for its own call only.
         /// </summary>
         private string Connectionstring = "DefaultConnection";
         private bool IsMSSQL = true;
@@ -73,23 +68,21 @@ namespace EvreTix.Core.Common.DataConnector
             // The parameters are written to the log as JSON, so every value passed in ends up in
             // the log output.
             _logger.LogInformation("{EventName} > {StoredProcedure} > {Param}", "DapperService", sp, JsonConvert.SerializeObject(parms));
-            using IDbConnection db = GetConnection();
-            // The using declaration disposes the connection when the method returns. The arguments
-            // null, true, null are transaction, buffered and command timeout, so tran is ignored.
-            return db.Query<T>(sp, parms, null, true, null, commandType: commandType).FirstOrDefault();
+            // With a transaction the call runs on its connection and leaves it open; without one
+            // the using declaration disposes its own connection when the method returns.
+            using IDbConnection db = tran == null ? GetConnection() : null;
+            return (db ?? tran.Connection).Query<T>(sp, parms, tran, commandType: commandType).FirstOrDefault();
         }
 
         public List<T> GetAll<T>(string sp, CommandType commandType = CommandType.StoredProcedure, IDbTransaction tran = null)
         {
-            // The tran argument is dropped and null is passed on, so this overload never joins a
-            // transaction.
-            return GetAll<T>(sp, null, commandType, null);
+            return GetAll<T>(sp, null, commandType, tran);
         }
 
         public List<T> GetAll<T>(string sp, DynamicParameters parms, CommandType commandType = CommandType.StoredProcedure, IDbTransaction tran = null)
         {
-            using IDbConnection db = GetConnection();
-            return db.Query<T>(sp, parms, null, true, null, commandType: commandType).ToList();
+            using IDbConnection db = tran == null ? GetConnection() : null;
+            return (db ?? tran.Connection).Query<T>(sp, parms, tran, commandType: commandType).ToList();
         }
 
         /// <summary>
@@ -97,10 +90,7 @@ namespace EvreTix.Core.Common.DataConnector
         /// </summary>
         public List<T> GetAll<T>(string sp, string connectionstring, DynamicParameters parms, CommandType commandType = CommandType.StoredProcedure, IDbTransaction tran = null)
         {
-            // This assignment persists after the call, so later calls on the same instance also
-            // use this connection.
-            Connectionstring = connectionstring;
-            using IDbConnection db = GetConnection();
+            using IDbConnection db = new MySqlConnection(_config.GetConnectionString(connectionstring));
             return db.Query<T>(sp, parms, null, true, null, commandType: commandType).ToList();
         }
 
@@ -110,8 +100,8 @@ namespace EvreTix.Core.Common.DataConnector
         }
 
         /// <summary>
-        /// Private factory used only by the Get and GetAll overloads; the other methods build their
-        /// connection inline.
+        /// Private factory used only by Get and the GetAll overloads without a connection string name;
+        /// the other methods build their connection inline.
         /// </summary>
         private IDbConnection GetConnection()
         {
@@ -190,7 +180,7 @@ namespace EvreTix.Core.Common.DataConnector
 
         #region ASYNCH
         /// <summary>
-        /// Unlike the synchronous Get, this method honours tran and writes no log entry.
+        /// Unlike the synchronous Get, this method writes no log entry.
         /// </summary>
         public async Task<T> GetAsync<T>(string sp, DynamicParameters parms, CommandType commandType = CommandType.StoredProcedure, IDbTransaction tran = null)
         {

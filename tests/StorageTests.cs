@@ -94,6 +94,19 @@ public class StorageTests
         Assert.False(missing.Status);
         Assert.NotEmpty(missing.Message);
 
+        // A level that holds a sub-folder lists its blobs and the sub-folder under its prefix.
+        foreach (var key in new[] { "a.txt", "docs/b.txt" })
+        {
+            Assert.True((await storage.UploadAsync(StorageType.Azure, new UploadStorageEntity { KeyValue = key, BytesData = new byte[] { 1 } })).Status);
+        }
+        var root = await storage.ListAsync(StorageType.Azure, new StorageEntity { KeyValue = "" });
+        Assert.True(root.Status, root.Message);
+        var container = new BlobContainerClient(options.ConnectionString, options.Container).Uri;
+        Assert.Equal(new[] { "a.txt", "docs/" }, root.Items.Select(x => x.Name).Order());
+        Assert.All(root.Items, x => Assert.Equal($"{container}/{x.Name}", x.Url));
+        Assert.NotNull(root.Items.Single(x => x.Name == "a.txt").ContentType);
+        Assert.Null(root.Items.Single(x => x.Name == "docs/").ContentType);
+
         Assert.Throws<NotSupportedException>(() => storage.LoadOption(StorageType.Azure, new AWSOptions()));
         Assert.Throws<NotSupportedException>(() => storage.LoadOption(StorageType.Azure, new OSSOptions()));
     }

@@ -143,14 +143,15 @@ namespace EvreTix.Core.Common.Storage
                 List<StorageItem> files = new List<StorageItem>();
 
                 // With "/" as the delimiter, only the level directly under the prefix is listed.
-                // An empty prefix lists the container root.
+                // An empty prefix lists the container root. A sub-folder comes as a prefix entry with
+                // no blob, listed under its prefix.
                 var blobs = containerClient.GetBlobsByHierarchyAsync(prefix: item.KeyValue, delimiter: "/");
                 await foreach (var blob in blobs)
                 {
                     string containerUri = containerClient.Uri.ToString();
-                    string fileName = blob.Blob.Name;
+                    string fileName = blob.IsPrefix ? blob.Prefix : blob.Blob.Name;
                     string fileUrl = containerUri + "/" + fileName;
-                    files.Add(new StorageItem() { Url = fileUrl, Name = fileName, ContentType = blob.Blob.Properties.ContentType });
+                    files.Add(new StorageItem() { Url = fileUrl, Name = fileName, ContentType = blob.Blob?.Properties.ContentType });
                 }
                 response.Status = true;
                 response.Items = files;

@@ -152,7 +152,9 @@ namespace EvreTix.Core.Common.HostedService
             _cts.Cancel();
             lock (_reading)
             {
-                consumer.Close();
+                // The host may stop twice; Close disposes the consumer, so it runs once.
+                consumer?.Close();
+                consumer = null;
             }
             return Task.CompletedTask;
         }

@@ -37,7 +37,8 @@ namespace EvreTix.Core.Common.MessageBroker.Producer
 
             };
 
-            IProducer<string, string> producer =
+            // Disposed once the delivery result is back.
+            using IProducer<string, string> producer =
                    new ProducerBuilder<string, string>(config).Build();
 
             var env = _configuration.GetValue<string>("Env");

@@ -84,7 +84,8 @@ public class StorageTests
     {
         var options = Settings<AzureStorageOptions>("AzureStorage");
         options.Container = $"evretix-{Guid.NewGuid():N}";
-        await new BlobContainerClient(options.ConnectionString, options.Container).CreateAsync();
+        var container = new BlobContainerClient(options.ConnectionString, options.Container);
+        await container.CreateAsync();
         var storage = Strategy().LoadOption(StorageType.Azure, options);
 
         var (_, gone) = await RoundTrip(storage, StorageType.Azure, "docs/a.txt", RandomNumberGenerator.GetBytes(300), "docs/", async upload =>
@@ -101,9 +102,8 @@ public class StorageTests
         }
         var root = await storage.ListAsync(StorageType.Azure, new StorageEntity { KeyValue = "" });
         Assert.True(root.Status, root.Message);
-        var container = new BlobContainerClient(options.ConnectionString, options.Container).Uri;
         Assert.Equal(new[] { "a.txt", "docs/" }, root.Items.Select(x => x.Name).Order());
-        Assert.All(root.Items, x => Assert.Equal($"{container}/{x.Name}", x.Url));
+        Assert.All(root.Items, x => Assert.Equal($"{container.Uri}/{x.Name}", x.Url));
         Assert.NotNull(root.Items.Single(x => x.Name == "a.txt").ContentType);
         Assert.Null(root.Items.Single(x => x.Name == "docs/").ContentType);
 

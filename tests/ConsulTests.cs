@@ -65,5 +65,15 @@ public class ConsulTests
 
         Assert.Equal("hi", answer["text"]);
         Assert.Null(missing);
+
+        // An https address is requested as it is, with no http:// put in front.
+        var secure = await new ConsulHttpClient(new HttpClient(new EchoUri())).GetAsync<Dictionary<string, string>>("https://svc.test:8443/echo/hi");
+        Assert.Equal("https://svc.test:8443/echo/hi", secure["uri"]);
+    }
+
+    private class EchoUri : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage { Content = new StringContent($"{{\"uri\": \"{request.RequestUri}\"}}") });
     }
 }

@@ -88,6 +88,8 @@ public class CoreTests
         public List<string> Tags { get; set; }
         public DateTime From { get; set; }
         public Inner Inner { get; set; }
+        public List<Inner> Items { get; set; }
+        public decimal Price { get; set; }
     }
 
     public interface IEchoApi
@@ -107,15 +109,29 @@ public class CoreTests
         await app.StartAsync();
 
         var api = new RestClient(app.Urls.First()) { RequestQueryParamSerializer = new QueryParamSerializer() }.For<IEchoApi>();
-        var echoed = await api.EchoAsync(new Search
+        // Nested objects and collection items that share a property name keep their own keys, and a
+        // decimal is written with a point under a culture that uses a comma.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        string echoed;
+        try
         {
-            Page = 2,
-            Tags = new List<string> { "a", "b" },
-            From = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc),
-            Inner = new Inner()
-        });
+            echoed = await api.EchoAsync(new Search
+            {
+                Page = 2,
+                Tags = new List<string> { "a", "b" },
+                From = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc),
+                Inner = new Inner(),
+                Items = new List<Inner> { new Inner { Name = "x" }, new Inner { Name = "y" } },
+                Price = 1.5m
+            });
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
 
-        Assert.Equal("From=2026-01-02T03:04:05.0000000Z|Name=|Page=2|Tags[0]=a|Tags[1]=b", echoed);
+        Assert.Equal("From=2026-01-02T03:04:05.0000000Z|Inner.Name=|Items[0].Name=x|Items[1].Name=y|Page=2|Price=1.5|Tags[0]=a|Tags[1]=b", echoed);
     }
 
     [Fact]

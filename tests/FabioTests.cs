@@ -23,8 +23,10 @@ public class FabioTests
         await ConsulTests.RegisterAsync(name, name, instance);
 
         var answer = await Client(true).GetAsync<Dictionary<string, string>>($"{name}/echo/hi");
+        var secure = await Client(true).GetAsync<Dictionary<string, string>>($"https://{name}/echo/secure");
 
         Assert.Equal("hi", answer["text"]);
+        Assert.Equal("secure", secure["text"]);
     }
 
     [Fact]

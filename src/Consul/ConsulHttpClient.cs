@@ -14,8 +14,8 @@ namespace EvreTix.Core.Common.Consul
 
         public async Task<T> GetAsync<T>(string requestUri)
         {
-            var uri = requestUri.StartsWith("http://") ? requestUri : "http://" + requestUri;
-            var response = await _client.GetAsync(uri);
+            var uri = requestUri.StartsWith("http://") || requestUri.StartsWith("https://") ? requestUri : "http://" + requestUri;
+            using var response = await _client.GetAsync(uri);
             // Any non-success status yields default(T), which is null for reference types, instead
             // of throwing.
             if (!response.IsSuccessStatusCode)

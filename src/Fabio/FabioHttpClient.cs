@@ -14,8 +14,8 @@ public class FabioHttpClient : IFabioHttpClient
 
     public async Task<T> GetAsync<T>(string requestUri)
     {
-        var fullRequestUri = requestUri.StartsWith("http://") ? requestUri : $"http://{requestUri}";
-        var response = await _client.GetAsync(fullRequestUri);
+        var fullRequestUri = requestUri.StartsWith("http://") || requestUri.StartsWith("https://") ? requestUri : $"http://{requestUri}";
+        using var response = await _client.GetAsync(fullRequestUri);
         if (!response.IsSuccessStatusCode)
             return default(T);
 

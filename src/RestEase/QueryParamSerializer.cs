@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Globalization;
 using System.Reflection;
 
 using RestEase;
@@ -40,15 +41,16 @@ namespace EvreTix.Core.Common.RestEase
                 }
                 else
                 {
+                    // Values are written in the invariant culture, whatever the thread's culture.
                     if (item.Value is DateTime date)
-                        yield return new KeyValuePair<string, string>(item.Key, date.ToString(info.Format ?? "o")); // Convert DateTime to ISO 8601 string
+                        yield return new KeyValuePair<string, string>(item.Key, date.ToString(info.Format ?? "o", CultureInfo.InvariantCulture)); // Convert DateTime to ISO 8601 string
                     else
-                        yield return new KeyValuePair<string, string>(item.Key, item.Value.ToString());
+                        yield return new KeyValuePair<string, string>(item.Key, Convert.ToString(item.Value, CultureInfo.InvariantCulture));
                 }
             }
         }
 
-        private Dictionary<string, object> GetPropertiesDeepRecursive(object obj, string name)
+        private Dictionary<string, object> GetPropertiesDeepRecursive(object obj, string name, bool nested = false)
         {
             Dictionary<string, object> dictionary = new Dictionary<string, object>();
 
@@ -69,19 +71,19 @@ namespace EvreTix.Core.Common.RestEase
             {
                 var index = 0;
                 foreach (var item in enumerable)
-                    dictionary = dictionary.Concat(GetPropertiesDeepRecursive(item, $"{name}[{index++}]")).ToDictionary(e => e.Key, e => e.Value);
+                    dictionary = dictionary.Concat(GetPropertiesDeepRecursive(item, $"{name}[{index++}]", true)).ToDictionary(e => e.Key, e => e.Value);
 
                 return dictionary;
             }
 
             PropertyInfo[] props = obj.GetType().GetProperties();
-            // Property keys get no prefix, so the parameter name and parent names are dropped. Two
-            // properties with the same name anywhere in the graph make ToDictionary throw
-            // ArgumentException.
-            string key = string.Empty;
+            // The parameter's own properties get no prefix, so its name is dropped; a nested object's
+            // or a collection item's properties are prefixed with its key and a dot, as in
+            // Items[0].Id.
+            string key = nested ? $"{name}." : string.Empty;
             foreach (var prop in props)
             {
-                dictionary = dictionary.Concat(GetPropertiesDeepRecursive(prop.GetValue(obj, null), $"{key}{prop.Name}")).ToDictionary(e => e.Key, e => e.Value);
+                dictionary = dictionary.Concat(GetPropertiesDeepRecursive(prop.GetValue(obj, null), $"{key}{prop.Name}", true)).ToDictionary(e => e.Key, e => e.Value);
             }
 
             return dictionary;

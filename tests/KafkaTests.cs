@@ -24,6 +24,12 @@ public class KafkaTaggedMessage : IConsumer
     public string Text { get; set; }
 }
 
+[KafkaMessage(Topic = "tests-unreadable")]
+public class KafkaCheckedMessage : IConsumer
+{
+    public string Text { get; set; }
+}
+
 /// <summary>What the handlers were given, registered by the test for the hosted service to inject.</summary>
 public class KafkaCollector
 {
@@ -79,6 +85,22 @@ public class KafkaTests
     {
         var text = Guid.NewGuid().ToString();
         var got = await RoundTrip(new KafkaTaggedMessage { Text = text }, "tests-tagged");
+        Assert.Equal(text, got.Text);
+    }
+
+    [Fact]
+    public async Task HostedService_SkipsMessagesItCannotRead_AndReadsOn()
+    {
+        // A key that is no Guid and a value that is no JSON come first; the next message still reaches the handler.
+        var config = new ProducerConfig { BootstrapServers = $"{Settings["Kafka:Server"]}:{Settings["Kafka:Port"]}", AllowAutoCreateTopics = true };
+        using (var raw = new ProducerBuilder<string, string>(config).Build())
+        {
+            await raw.ProduceAsync(Prefix + "tests-unreadable", new Message<string, string> { Key = "not-a-guid", Value = "{}" });
+            await raw.ProduceAsync(Prefix + "tests-unreadable", new Message<string, string> { Key = Guid.NewGuid().ToString(), Value = "{not json" });
+        }
+
+        var text = Guid.NewGuid().ToString();
+        var got = await RoundTrip(new KafkaCheckedMessage { Text = text }, "tests-unreadable");
         Assert.Equal(text, got.Text);
     }
 

@@ -87,6 +87,12 @@ namespace EvreTix.Core.Common.HostedService
                     Console.WriteLine("Consume error: " + ex.Error.Reason);
                     _logger.LogError("Kafka > {HANDLERNAME} > Consume Error > {TOPIC} > {REASON}", typeof(H), _options.ProjectName, ex.Error.Reason);
                 }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // A message whose key or JSON can't be read, or whose handler throws, is logged
+                    // and skipped, and the loop reads on.
+                    _logger.LogError(ex, "Kafka > {HANDLERNAME} > Message Error > {TOPIC} > {REASON}", typeof(H), _options.ProjectName, ex.Message);
+                }
             }
         }
 

@@ -360,7 +360,7 @@ namespace EvreTix.Core.Common.DevOps
         /// <param name="request"></param>
         /// <param name="parentUrl"></param>
         /// <returns></returns>
-        /// <exception cref="AggregateException"></exception>
+        /// <exception cref="Exception"></exception>
         private async Task<WorkItem> GenerateWorkItem(WorkItemTrackingHttpClient client, DevOpsActionRequest request, string parentUrl = null)
         {
             var patchDocument = new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchDocument();
@@ -411,7 +411,7 @@ namespace EvreTix.Core.Common.DevOps
                 {
                     Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
                     Path = "/fields/Microsoft.VSTS.Common.Priority",
-                    Value = "2"
+                    Value = request.Priority.ToString()
                 }
             );
 
@@ -502,10 +502,10 @@ namespace EvreTix.Core.Common.DevOps
                 _logger.LogInformation("{Service}: " + request.Type.GetEnumValue() + " Successfully Created: Id #{ItemId}", "DevOpsService", result.Id);
                 return result;
             }
-            catch (AggregateException ex)
+            catch (Exception ex)
             {
                 // Log error if creation fails
-                _logger.LogError(ex, "{Service}: Failed to create " + request.Type.GetEnumValue() + ": {message}", "DevOpsService", ex.InnerException.Message);
+                _logger.LogError(ex, "{Service}: Failed to create " + request.Type.GetEnumValue() + ": {message}", "DevOpsService", ex.Message);
                 throw ex;
             }
         }
@@ -559,7 +559,7 @@ namespace EvreTix.Core.Common.DevOps
                 {
                     Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
                     Path = "/fields/Microsoft.VSTS.Common.Priority",
-                    Value = "2"
+                    Value = request.Priority.ToString()
                 }
             );
 
@@ -652,10 +652,10 @@ namespace EvreTix.Core.Common.DevOps
                 _logger.LogInformation("{Service}: " + request.Type.GetEnumValue() + " Successfully Created: Id #{ItemId}", "DevOpsService", result.Id);
                 return result;
             }
-            catch (AggregateException ex)
+            catch (Exception ex)
             {
                 // Log error if creation fails
-                _logger.LogError(ex, "{Service}: Failed to create " + request.Type.GetEnumValue() + ": {message}", "DevOpsService", ex.InnerException.Message);
+                _logger.LogError(ex, "{Service}: Failed to create " + request.Type.GetEnumValue() + ": {message}", "DevOpsService", ex.Message);
                 throw ex;
             }
         }
@@ -717,10 +717,10 @@ namespace EvreTix.Core.Common.DevOps
                 _logger.LogInformation("{Service}: " + request.Type.GetEnumValue() + " Successfully Updated: Id #{ItemId}", "DevOpsService", result.Id);
                 return result;
             }
-            catch (AggregateException ex)
+            catch (Exception ex)
             {
                 // Log error if update fails
-                _logger.LogError(ex, "{Service}: Failed to update " + request.Type.GetEnumValue() + ": {message}", "DevOpsService", ex.InnerException.Message);
+                _logger.LogError(ex, "{Service}: Failed to update " + request.Type.GetEnumValue() + ": {message}", "DevOpsService", ex.Message);
                 throw ex;
             }
         }
@@ -752,7 +752,8 @@ namespace EvreTix.Core.Common.DevOps
             }
 
             // Both features are looked up even when the filter uses only one, because the
-            // unfiltered branch needs both ids. GetFeature returns null when a feature is missing.
+            // unfiltered branch needs both ids. GetFeature returns null when a feature is missing,
+            // and its parent id is then sent as 0, which no item has, so it matches nothing.
             var appfeature = await GetFeature(client, "APP");
             var feature = await GetFeature(client, "WEB");
             string queryStr = "Select [Id] " +
@@ -787,16 +788,16 @@ namespace EvreTix.Core.Common.DevOps
             {
                 if (request.SourceIssue == "WEB")
                 {
-                    queryStr += $"And [System.Parent] ='{feature.Id}' ";
+                    queryStr += $"And [System.Parent] ='{feature?.Id ?? 0}' ";
                 }
                 else if(request.SourceIssue == "APP")
                 {
-                    queryStr += $"And [System.Parent] ='{appfeature.Id}' ";
+                    queryStr += $"And [System.Parent] ='{appfeature?.Id ?? 0}' ";
                 }
             }
             else
             {
-                queryStr += $"And ([System.Parent] ='{feature.Id}' Or [System.Parent] ='{appfeature.Id}') ";
+                queryStr += $"And ([System.Parent] ='{feature?.Id ?? 0}' Or [System.Parent] ='{appfeature?.Id ?? 0}') ";
             }
             if (request.Title != null)
             {
@@ -966,12 +967,12 @@ namespace EvreTix.Core.Common.DevOps
         {
             using var client = new WorkItemTrackingHttpClient(_uri, _credential);
 
-            var filestream = await client.GetAttachmentContentAsync(attachment.ProjectGuid, attachment.AttachmentGuid, attachment.FileName);
+            using var filestream = await client.GetAttachmentContentAsync(attachment.ProjectGuid, attachment.AttachmentGuid, attachment.FileName);
             MemoryStream ms = new MemoryStream();
 
             // The whole attachment is copied into memory before it is returned, so memory use
             // grows with the file size.
-            filestream.CopyTo(ms);
+            await filestream.CopyToAsync(ms);
 
             return ms.ToArray();
         }

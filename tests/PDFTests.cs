@@ -128,6 +128,19 @@ public class PDFTests : IClassFixture<WebApplicationFactory<Program>>, IDisposab
     }
 
     [Fact]
+    public async Task GeneratePDFByDoc_GifPicture_ComesOutAsPng()
+    {
+        // A one-pixel red GIF; Skia reads GIF but can't write it.
+        var gif = Convert.FromBase64String("R0lGODlhAQABAIAAAP8AAAAAACwAAAAAAQABAAACAkQBADs=");
+
+        var html = await Service().GeneratePDFByDoc(Stream(Docx(gif, ImagePartType.Gif)));
+
+        var src = html.Split("src=\"data:image/png;base64,")[1].Split('"')[0];
+        using var image = SKBitmap.Decode(Convert.FromBase64String(src));
+        Assert.Equal(SKColors.Red, image.GetPixel(0, 0));
+    }
+
+    [Fact]
     public async Task GeneratePDFByDoc_PictureSkiaCannotEncodeTo_ThrowsFileFormatException()
     {
         var svg = System.Text.Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"1\" height=\"1\"/>");
@@ -206,7 +219,9 @@ public class PDFTests : IClassFixture<WebApplicationFactory<Program>>, IDisposab
             main.Document = new Document(new Body(
                 new Paragraph(new OpenXmlElement[] { new Run(new Text("Dear ") { Space = SpaceProcessingModeValues.Preserve }) }
                     .Concat(Field("CustomerName")).Append(new Run(new Text(", welcome.")))),
-                new Table(new TableRow(new TableCell(new Paragraph(new Run(new Text("Item"))))),
+                // The heading row also holds a page-number field, which is no merge field.
+                new Table(new TableRow(new TableCell(new Paragraph(new Run(new Text("Item")), new Run(new FieldChar { FieldCharType = FieldCharValues.Begin }),
+                        new Run(new FieldCode(" PAGE \\* MERGEFORMAT ")), new Run(new FieldChar { FieldCharType = FieldCharValues.End })))),
                     new TableRow(new TableCell(new Paragraph(Field("TableStart:Items").Concat(Field("ItemName")).Concat(Field("TableEnd:Items")))))),
                 new Paragraph(new Run(drawing))));
         }

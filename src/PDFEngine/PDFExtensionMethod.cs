@@ -84,10 +84,10 @@ namespace EvreTix.Core.Common.PDFEngine
             {
                 endIndex = showIndex;
             }
-            // Skips the first 11 characters of the field code, which assumes the code starts with
-            // an 11-character prefix before the name; a shorter code throws here. Without a
-            // backslash switch the name runs to the end.
-            return fieldText.Substring(11, endIndex - 11).Trim();
+            // Skips the first 11 characters of the field code, " MERGEFIELD", before the name. A code
+            // that ends or has its switch within them, such as " PAGE \* MERGEFORMAT ", is no merge
+            // field and gets an empty title. Without a backslash switch the name runs to the end.
+            return endIndex < 11 ? string.Empty : fieldText.Substring(11, endIndex - 11).Trim();
         }
         public static void UpdateRowData(this TableRow row, Dictionary<string, string>? parameters)
         {

@@ -462,13 +462,11 @@ namespace EvreTix.Core.Common.PDFEngine
                                         images.TryGetValue(drawingProperties.Title, out var val);
                                         if (val != null)
                                         {
-                                            // The new bytes are written over the existing image
-                                            // part, so the part keeps its original content type;
+                                            // The new bytes replace the existing image part's
+                                            // content, so the part keeps its original content type;
                                             // supplying a different format than the template image
-                                            // can make the later decode fail. The stream is not
-                                            // truncated first, so bytes shorter than the old image
-                                            // may leave old trailing data.
-                                            using (var writer = new BinaryWriter(imagePart.GetStream()))
+                                            // can make the later decode fail.
+                                            using (var writer = new BinaryWriter(imagePart.GetStream(FileMode.Create)))
                                             {
                                                 writer.Write(val);
                                             }
@@ -502,12 +500,13 @@ namespace EvreTix.Core.Common.PDFEngine
                             // throws here and aborts the whole conversion.
                             var extension = imageInfo.ContentType.Split('/')[1].ToLower();
 
-                            // TIFF is re-encoded as GIF; other subtypes must match an
-                            // SKEncodedImageFormat name or ParseImageFormat throws. For example
-                            // "image/jpeg" gives Jpeg, while "image/svg+xml" throws.
-                            if (extension == "tiff")
+                            // TIFF, GIF and BMP are re-encoded as PNG, as Skia has no encoder for
+                            // them; other subtypes must match an SKEncodedImageFormat name or
+                            // ParseImageFormat throws. For example "image/jpeg" gives Jpeg, while
+                            // "image/svg+xml" throws.
+                            if (extension == "tiff" || extension == "gif" || extension == "bmp")
                             {
-                                extension = "gif";
+                                extension = "png";
                             }
                             else if (extension == "x-wmf")
                             {
@@ -645,7 +644,7 @@ namespace EvreTix.Core.Common.PDFEngine
                                         images.TryGetValue(drawingProperties.Title, out var val);
                                         if (val != null)
                                         {
-                                            using (var writer = new BinaryWriter(imagePart.GetStream()))
+                                            using (var writer = new BinaryWriter(imagePart.GetStream(FileMode.Create)))
                                             {
                                                 writer.Write(val);
                                             }
@@ -675,9 +674,9 @@ namespace EvreTix.Core.Common.PDFEngine
                             ++imageCounter;
                             var extension = imageInfo.ContentType.Split('/')[1].ToLower();
 
-                            if (extension == "tiff")
+                            if (extension == "tiff" || extension == "gif" || extension == "bmp")
                             {
-                                extension = "gif";
+                                extension = "png";
                             }
                             else if (extension == "x-wmf")
                             {

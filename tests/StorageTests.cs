@@ -44,7 +44,9 @@ public class StorageTests
         Assert.True(got.Status, got.Message);
         Assert.Equal(bytes, got.Items.Single().Content);
         var stream = (await storage.GetStreamAsync(type, entity)).Items.Single();
-        Assert.Equal(bytes, ((MemoryStream)stream.ContentStream).ToArray());
+        var read = new MemoryStream();
+        stream.ContentStream.CopyTo(read);
+        Assert.Equal(bytes, read.ToArray());
         Assert.Contains(key, (await storage.ListAsync(type, new StorageEntity { KeyValue = prefix })).Items.Select(x => x.Name));
         if (check != null)
         {
@@ -54,6 +56,20 @@ public class StorageTests
         var gone = await storage.GetAsync(type, entity);
         Assert.False(gone.Status);
         return (stream.ContentType, gone);
+    }
+
+    // More keys under "page/" than one listing page holds, and one key outside it: listing "page/" gives all
+    // those under it and no other.
+    private static async Task ListsPastOnePage(IStorageStrategy storage, StorageType type, int pageSize, Func<string, Task> put)
+    {
+        await Parallel.ForEachAsync(Enumerable.Range(0, pageSize + 1).Select(i => $"page/{i:D4}").Append("other.txt"),
+            new ParallelOptions { MaxDegreeOfParallelism = 8 }, async (key, _) => await put(key));
+
+        var listed = await storage.ListAsync(type, new StorageEntity { KeyValue = "page/" });
+
+        Assert.True(listed.Status, listed.Message);
+        Assert.Equal(pageSize + 1, listed.Items.Count);
+        Assert.All(listed.Items, x => Assert.StartsWith("page/", x.Name));
     }
 
     [Fact]
@@ -72,6 +88,11 @@ public class StorageTests
         });
         Assert.Equal("text/plain", contentType);
         Assert.NotEmpty(gone.Message);
+        var none = await storage.ListAsync(StorageType.AWSS3, new StorageEntity { KeyValue = "none/" });
+        Assert.True(none.Status, none.Message);
+        Assert.Empty(none.Items);
+        await ListsPastOnePage(storage, StorageType.AWSS3, 1000, key =>
+            s3.PutObjectAsync(new PutObjectRequest { BucketName = options.S3.BucketName, Key = key, ContentBody = "x" }));
 
         // Without LoadOption the settings' bucket is used, which was never created.
         var missing = await Strategy().UploadAsync(StorageType.AWSS3, new UploadStorageEntity { KeyValue = "a.txt", BytesData = new byte[1] });
@@ -122,5 +143,7 @@ public class StorageTests
         var (contentType, gone) = await RoundTrip(storage, StorageType.Alicloud, "docs/a.png", RandomNumberGenerator.GetBytes(2_000_000));
         Assert.Equal("image/png", contentType);
         Assert.NotEmpty(gone.Message);
+        await ListsPastOnePage(storage, StorageType.Alicloud, 100, async key =>
+            Assert.True((await storage.UploadAsync(StorageType.Alicloud, new UploadStorageEntity { KeyValue = key, BytesData = new byte[] { 1 } })).Status));
     }
 }

@@ -78,7 +78,7 @@ public class ImagekitWrapper
         {
             var (folder, filename) = this.GeneratePath(keyName);
             var files = ImageClient.Folder(folder).Path(folder).SearchQuery($"name=\"{filename}\"").ListFiles();
-            var response = await ImageClient.Folder(folder).FileName(filename).DeleteFileAsync(files.FirstOrDefault().FileId);
+            var response = await ImageClient.Folder(folder).FileName(filename).DeleteFileAsync(files.FirstOrDefault()?.FileId);
             if (response.Exception)
             {
                 _logger.LogError("{MethodName}: Error encountered on server. Message:'" + response.Message + "'", nameof(Imagekit) + "." + nameof(this.DeleteAsync));

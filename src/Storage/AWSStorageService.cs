@@ -77,7 +77,7 @@ public class AWSStorageService : IStorageService
         {
             using (var client = new AmazonS3Client(_S3AccessKeyId, _S3SecretAccessKey, _Region))
             {
-                GetObjectResponse res = await client.GetObjectAsync(_BucketName, item.KeyValue);
+                using GetObjectResponse res = await client.GetObjectAsync(_BucketName, item.KeyValue);
                 response.Status = true;
                 var url = $"https://{_BucketName}.s3.{_Region.SystemName}.amazonaws.com" + "/" + res.Key;
                 using (MemoryStream outputStream = new MemoryStream())
@@ -112,14 +112,15 @@ public class AWSStorageService : IStorageService
         {
             using (var client = new AmazonS3Client(_S3AccessKeyId, _S3SecretAccessKey, _Region))
             {
-                GetObjectResponse res = await client.GetObjectAsync(_BucketName, item.KeyValue);
+                using GetObjectResponse res = await client.GetObjectAsync(_BucketName, item.KeyValue);
                 response.Status = true;
                 var url = $"https://{_BucketName}.s3.{_Region.SystemName}.amazonaws.com" + "/" + res.Key;
                 var contentType = res.Headers.ContentType;
-                // Copied out before the client is disposed; the stream is left at its end, so the
-                // caller must rewind it before reading.
+                // Copied out before the client is disposed, and rewound so the caller reads from the
+                // start.
                 MemoryStream outputStream = new MemoryStream();
                 res.ResponseStream.CopyTo(outputStream);
+                outputStream.Position = 0;
                 response.Items = new List<StorageItem>() { new StorageItem() { Url = url, Name = res.Key, ContentStream = outputStream, ContentType = contentType } };
             }
         }
@@ -146,16 +147,25 @@ public class AWSStorageService : IStorageService
         {
             using (var client = new AmazonS3Client(_S3AccessKeyId, _S3SecretAccessKey, _Region))
             {
-                // Only the first page of the listing is returned; keys beyond it are not included.
-                ListObjectsResponse res = await client.ListObjectsAsync(_BucketName);
+                // Only keys under the requested prefix are listed. The service returns a page at a
+                // time, so pages are read from each continuation token until one is not truncated.
+                var request = new ListObjectsV2Request { BucketName = _BucketName, Prefix = item.KeyValue };
                 var items = new List<StorageItem>();
-                foreach (var obj in res.S3Objects)
+                ListObjectsV2Response res;
+                do
                 {
-                    var baseAWSUrl = $"https://{_BucketName}.s3.{_Region.SystemName}.amazonaws.com";
-                    var itemName = obj.Key;
-                    var url = baseAWSUrl + "/" + itemName;
-                    items.Add(new StorageItem { Url = url, Name = itemName });
+                    res = await client.ListObjectsV2Async(request);
+                    // A page with no keys has no S3Objects list.
+                    foreach (var obj in res.S3Objects ?? new List<S3Object>())
+                    {
+                        var baseAWSUrl = $"https://{_BucketName}.s3.{_Region.SystemName}.amazonaws.com";
+                        var itemName = obj.Key;
+                        var url = baseAWSUrl + "/" + itemName;
+                        items.Add(new StorageItem { Url = url, Name = itemName });
+                    }
+                    request.ContinuationToken = res.NextContinuationToken;
                 }
+                while (res.IsTruncated == true);
 
                 response.Status = true;
                 response.Items = items;

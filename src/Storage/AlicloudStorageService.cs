@@ -78,7 +78,7 @@ public class AlicloudStorageService : IStorageService
         var response = new StorageResponse();
         try
         {
-            OssObject obj = client.GetObject(config.BucketName, item.KeyValue);
+            using OssObject obj = client.GetObject(config.BucketName, item.KeyValue);
             response.Status = true;
             var url = $"https://" + config.BucketName + "." + config.Endpoint + "/" + obj.Key;
             using (var memoryStream = new MemoryStream())
@@ -104,14 +104,14 @@ public class AlicloudStorageService : IStorageService
         var response = new StorageResponse();
         try
         {
-            OssObject obj = client.GetObject(config.BucketName, item.KeyValue);
+            using OssObject obj = client.GetObject(config.BucketName, item.KeyValue);
             response.Status = true;
             var url = $"https://" + config.BucketName + "." + config.Endpoint + "/" + obj.Key;
             var contentType = obj.Metadata.ContentType;
-            // This stream is not disposed here and is left positioned at its end; the caller must
-            // rewind it before reading.
+            // This stream is not disposed here; it is rewound so the caller reads from the start.
             var outputStream = new MemoryStream();
             obj.Content.CopyTo(outputStream);
+            outputStream.Position = 0;
             response.Items = new List<StorageItem>() { new StorageItem() { Url = url, Name = obj.Key, ContentStream = outputStream, ContentType = contentType } };
 
         }
@@ -130,16 +130,23 @@ public class AlicloudStorageService : IStorageService
         var response = new StorageResponse();
         try
         {
-            // A single listing call is made, so only the first page of objects the service returns
-            // is included.
-            ObjectListing list = client.ListObjects(config.BucketName);
+            // Only keys under the requested prefix are listed. The service returns a page at a
+            // time, so pages are read from each next marker until the listing is no longer truncated.
+            var request = new ListObjectsRequest(config.BucketName) { Prefix = item.KeyValue };
             var items = new List<StorageItem>();
-            foreach(var obj in list.ObjectSummaries)
+            ObjectListing list;
+            do
             {
-                var url = $"https://" + config.BucketName + "." + config.Endpoint + "/" + obj.Key;
-                var itemName = obj.Key;
-                items.Add(new StorageItem { Url = url, Name = itemName });
+                list = client.ListObjects(request);
+                foreach(var obj in list.ObjectSummaries)
+                {
+                    var url = $"https://" + config.BucketName + "." + config.Endpoint + "/" + obj.Key;
+                    var itemName = obj.Key;
+                    items.Add(new StorageItem { Url = url, Name = itemName });
+                }
+                request.Marker = list.NextMarker;
             }
+            while (list.IsTruncated);
 
             response.Status = true;
             response.Items = items;
@@ -183,16 +190,14 @@ public class AlicloudStorageService : IStorageService
     public async Task<StorageResponse> UploadAsync(UploadStorageEntity item)
     {
         var response = new StorageResponse();
-
-        // Create the request.
-        var initiateMultipartUploadRequest = new InitiateMultipartUploadRequest(config.BucketName, item.KeyValue);
-        // Initiate the upload.
-        var initResult = client.InitiateMultipartUpload(initiateMultipartUploadRequest);
-        // The upload is started before the try, so a failure here is not caught and no abort is
-        // sent.
-        var uploadId = initResult.UploadId;
+        string uploadId = null;
         try
         {
+            // Create the request.
+            var initiateMultipartUploadRequest = new InitiateMultipartUploadRequest(config.BucketName, item.KeyValue);
+            // Initiate the upload. A failure here is reported like any other, with no abort to send.
+            var initResult = client.InitiateMultipartUpload(initiateMultipartUploadRequest);
+            uploadId = initResult.UploadId;
             using (var content = new MemoryStream(item.BytesData))
             {
                 // Parts are 800 KiB; for 2,000,000 bytes that gives 2 full parts of 819,200 bytes
@@ -209,6 +214,7 @@ public class AlicloudStorageService : IStorageService
 
                 // Upload the parts.
                 var partETags = new List<PartETag>();
+                var retries = 0;
                 for (var i = 0; i < partCount; i++)
                 {
                     try
@@ -227,11 +233,12 @@ public class AlicloudStorageService : IStorageService
 
                         var uploadPartResult = client.UploadPart(uploadPartRequest);
                         partETags.Add(uploadPartResult.PartETag);
+                        retries = 0;
                     }
-                    catch
+                    catch when (++retries <= 3)
                     {
-                        // A failed part is retried with the same index and no limit, so a part
-                        // that always fails loops forever.
+                        // A failed part is retried with the same index up to 3 times; a part that
+                        // still fails goes to the outer catch, which aborts the upload.
                         i--;
                         continue;
                     }
@@ -273,8 +280,11 @@ public class AlicloudStorageService : IStorageService
         {
             // Aborting frees the parts already uploaded; if the abort itself throws, the exception
             // leaves this method.
-            var abortMultipartUploadRequest = new AbortMultipartUploadRequest(config.BucketName, item.KeyValue, uploadId);
-            client.AbortMultipartUpload(abortMultipartUploadRequest);
+            if (uploadId != null)
+            {
+                var abortMultipartUploadRequest = new AbortMultipartUploadRequest(config.BucketName, item.KeyValue, uploadId);
+                client.AbortMultipartUpload(abortMultipartUploadRequest);
+            }
 
             response.Status = false;
             response.Message = ex.Message;

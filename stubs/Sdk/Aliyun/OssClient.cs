@@ -37,11 +37,13 @@ public class ObjectMetadata
     public string CacheControl { get; set; }
 }
 
-public class OssObject
+public class OssObject : IDisposable
 {
     public string Key { get; set; }
     public Stream Content { get; set; }
     public ObjectMetadata Metadata { get; set; }
+
+    public void Dispose() => Content?.Dispose();
 }
 
 public class OssObjectSummary
@@ -49,9 +51,23 @@ public class OssObjectSummary
     public string Key { get; set; }
 }
 
+public class ListObjectsRequest
+{
+    public ListObjectsRequest(string bucketName)
+    {
+        BucketName = bucketName;
+    }
+
+    public string BucketName { get; }
+    public string Prefix { get; set; }
+    public string Marker { get; set; }
+}
+
 public class ObjectListing
 {
     public List<OssObjectSummary> ObjectSummaries { get; } = new List<OssObjectSummary>();
+    public bool IsTruncated { get; set; }
+    public string NextMarker { get; set; }
 }
 
 public class PartETag
@@ -257,12 +273,17 @@ public class OssClient
         }
     }
 
-    public ObjectListing ListObjects(string bucketName)
+    // As the service does by default, a listing holds at most 100 keys after the marker, in key order,
+    // and names the last of them as the next marker when more follow.
+    public ObjectListing ListObjects(ListObjectsRequest request)
     {
         lock (_store)
         {
-            var listing = new ObjectListing();
-            listing.ObjectSummaries.AddRange(BucketOf(bucketName).Keys.Order(StringComparer.Ordinal).Select(key => new OssObjectSummary { Key = key }));
+            var keys = BucketOf(request.BucketName).Keys
+                .Where(key => key.StartsWith(request.Prefix ?? "", StringComparison.Ordinal) && string.CompareOrdinal(key, request.Marker ?? "") > 0)
+                .Order(StringComparer.Ordinal).ToList();
+            var listing = new ObjectListing { IsTruncated = keys.Count > 100, NextMarker = keys.Count > 100 ? keys[99] : null };
+            listing.ObjectSummaries.AddRange(keys.Take(100).Select(key => new OssObjectSummary { Key = key }));
             return listing;
         }
     }

@@ -13,6 +13,8 @@ using Microsoft.Extensions.Options;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models;
 using Microsoft.VisualStudio.Services.Common;
+using Microsoft.VisualStudio.Services.WebApi.Patch;
+using Microsoft.VisualStudio.Services.WebApi.Patch.Json;
 using Newtonsoft.Json;
 
 namespace EvreTix.Core.Common.DevOps
@@ -187,9 +189,9 @@ namespace EvreTix.Core.Common.DevOps
             var ids = result.WorkItems.Select(item => item.Id).ToList();
             // Returns null when no feature of that title sits under the epic.
             if (ids.Count() == 0) { return null; }
-            var featureWeb = await client.GetWorkItemAsync(ids.FirstOrDefault(), expand: WorkItemExpand.Relations, asOf: result.AsOf);
+            var feature = await client.GetWorkItemAsync(ids.FirstOrDefault(), expand: WorkItemExpand.Relations, asOf: result.AsOf);
 
-            return featureWeb;
+            return feature;
         }
 
 
@@ -316,7 +318,7 @@ namespace EvreTix.Core.Common.DevOps
             return await client.GetWorkItemsAsync(ids, fields, result.AsOf, expand);
         }
 
-        private async Task<List<WorkItem>> GetWorkItemsViaIds(WorkItemTrackingHttpClient client, List<int> result, WorkItemExpand expand, List<string> fields = null)
+        private async Task<List<WorkItem>> GetWorkItemsViaIds(WorkItemTrackingHttpClient client, List<int> ids, WorkItemExpand expand, List<string> fields = null)
         {
             if (expand == WorkItemExpand.Fields && fields != null)
             {
@@ -328,10 +330,10 @@ namespace EvreTix.Core.Common.DevOps
                 };
             }
 
-            if (result.Count() == 0) { return new List<WorkItem>(); }
+            if (ids.Count() == 0) { return new List<WorkItem>(); }
             // No asOf here because the ids come from a stored session, not from a fresh query
             // result.
-            return await client.GetWorkItemsAsync(result, fields, null, expand);
+            return await client.GetWorkItemsAsync(ids, fields, null, expand);
         }
 
         /// <summary>
@@ -363,21 +365,21 @@ namespace EvreTix.Core.Common.DevOps
         /// <exception cref="Exception"></exception>
         private async Task<WorkItem> GenerateWorkItem(WorkItemTrackingHttpClient client, DevOpsActionRequest request, string parentUrl = null)
         {
-            var patchDocument = new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchDocument();
+            var patchDocument = new JsonPatchDocument();
 
             patchDocument.Add(
-               new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+               new JsonPatchOperation()
                {
-                   Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                   Operation = Operation.Add,
                    Path = "/fields/System.Title",
                    Value = request.Title
                }
            );
 
             patchDocument.Add(
-                 new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                 new JsonPatchOperation()
                  {
-                     Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                     Operation = Operation.Add,
                      Path = "/fields/System.AssignedTo",
                      Value = _option.Value.AssignedTo
                  }
@@ -386,9 +388,9 @@ namespace EvreTix.Core.Common.DevOps
             if (request.Type == DevOpsItemType.Bug)
             {
                 patchDocument.Add(
-                    new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                    new JsonPatchOperation()
                     {
-                        Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                        Operation = Operation.Add,
                         Path = "/fields/Microsoft.VSTS.TCM.ReproSteps",
                         Value = request.Description
                     }
@@ -397,9 +399,9 @@ namespace EvreTix.Core.Common.DevOps
             else
             {
                 patchDocument.Add(
-                    new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                    new JsonPatchOperation()
                     {
-                        Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                        Operation = Operation.Add,
                         Path = "/fields/System.Description",
                         Value = request.Description
                     }
@@ -407,9 +409,9 @@ namespace EvreTix.Core.Common.DevOps
             }
             //for Priority
             patchDocument.Add(
-                new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                new JsonPatchOperation()
                 {
-                    Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                    Operation = Operation.Add,
                     Path = "/fields/Microsoft.VSTS.Common.Priority",
                     Value = request.Priority.ToString()
                 }
@@ -418,9 +420,9 @@ namespace EvreTix.Core.Common.DevOps
             if (parentUrl != null)
             {
                 //Set Parent
-                patchDocument.Add(new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                patchDocument.Add(new JsonPatchOperation()
                 {
-                    Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                    Operation = Operation.Add,
                     Path = "/relations/-",
                     Value = new
                     {
@@ -445,9 +447,9 @@ namespace EvreTix.Core.Common.DevOps
                     {
                         // Use the existing URL for the attachment
                         patchDocument.Add(
-                        new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                        new JsonPatchOperation()
                         {
-                            Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                            Operation = Operation.Add,
                             Path = "/relations/-",
                             Value = new
                             {
@@ -470,9 +472,9 @@ namespace EvreTix.Core.Common.DevOps
                         if (attachmentReference != null && !string.IsNullOrEmpty(attachmentReference.Url))
                         {
                             patchDocument.Add(
-                                new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                                new JsonPatchOperation()
                                 {
-                                    Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                                    Operation = Operation.Add,
                                     Path = "/relations/-",
                                     Value = new
                                     {
@@ -512,21 +514,21 @@ namespace EvreTix.Core.Common.DevOps
 
         private async Task<WorkItem> GenerateWorkItemWithParent(WorkItemTrackingHttpClient client, DevOpsActionRequest request, string parentUrl = null)
         {
-            var patchDocument = new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchDocument();
+            var patchDocument = new JsonPatchDocument();
 
             patchDocument.Add(
-               new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+               new JsonPatchOperation()
                {
-                   Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                   Operation = Operation.Add,
                    Path = "/fields/System.Title",
                    Value = request.Title
                }
            );
 
             patchDocument.Add(
-                 new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                 new JsonPatchOperation()
                  {
-                     Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                     Operation = Operation.Add,
                      Path = "/fields/System.AssignedTo",
                      Value = _option.Value.AssignedTo
                  }
@@ -534,9 +536,9 @@ namespace EvreTix.Core.Common.DevOps
             if (request.Type == DevOpsItemType.Bug)
             {
                 patchDocument.Add(
-                    new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                    new JsonPatchOperation()
                     {
-                        Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                        Operation = Operation.Add,
                         Path = "/fields/Microsoft.VSTS.TCM.ReproSteps",
                         Value = request.Description
                     }
@@ -545,9 +547,9 @@ namespace EvreTix.Core.Common.DevOps
             else
             {
                 patchDocument.Add(
-                    new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                    new JsonPatchOperation()
                     {
-                        Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                        Operation = Operation.Add,
                         Path = "/fields/System.Description",
                         Value = request.Description
                     }
@@ -555,9 +557,9 @@ namespace EvreTix.Core.Common.DevOps
             }
             //for Priority
             patchDocument.Add(
-                new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                new JsonPatchOperation()
                 {
-                    Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                    Operation = Operation.Add,
                     Path = "/fields/Microsoft.VSTS.Common.Priority",
                     Value = request.Priority.ToString()
                 }
@@ -574,9 +576,9 @@ namespace EvreTix.Core.Common.DevOps
                 // The link points at the work item's web edit page, not at its REST URL.
                 var url = $"{_option.Value.BaseUrl}/{projectUrl}/_workitems/edit/{parentId}";
                 // Add relation
-                patchDocument.Add(new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                patchDocument.Add(new JsonPatchOperation()
                 {
-                    Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                    Operation = Operation.Add,
                     Path = "/relations/-",
                     Value = new
                     {
@@ -599,9 +601,9 @@ namespace EvreTix.Core.Common.DevOps
                     {
                         // Use the existing URL for the attachment
                         patchDocument.Add(
-                        new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                        new JsonPatchOperation()
                         {
-                            Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                            Operation = Operation.Add,
                             Path = "/relations/-",
                             Value = new
                             {
@@ -622,9 +624,9 @@ namespace EvreTix.Core.Common.DevOps
                         if (attachmentReference != null && !string.IsNullOrEmpty(attachmentReference.Url))
                         {
                             patchDocument.Add(
-                                new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                                new JsonPatchOperation()
                                 {
-                                    Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                                    Operation = Operation.Add,
                                     Path = "/relations/-",
                                     Value = new
                                     {
@@ -670,12 +672,12 @@ namespace EvreTix.Core.Common.DevOps
                 throw new Exception("WorkItem Not Found!");
             }
 
-            var patchDocument = new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchDocument();
+            var patchDocument = new JsonPatchDocument();
 
             patchDocument.Add(
-               new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+               new JsonPatchOperation()
                {
-                   Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                   Operation = Operation.Add,
                    Path = "/fields/System.Title",
                    Value = request.Title
                }
@@ -686,9 +688,9 @@ namespace EvreTix.Core.Common.DevOps
             if (((string)exist.Fields["System.WorkItemType"]) == "Bug")
             {
                 patchDocument.Add(
-                   new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                   new JsonPatchOperation()
                    {
-                       Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                       Operation = Operation.Add,
                        Path = "/fields/Microsoft.VSTS.TCM.ReproSteps",
                        Value = request.Description
                    }
@@ -697,9 +699,9 @@ namespace EvreTix.Core.Common.DevOps
             else
             {
                 patchDocument.Add(
-                    new Microsoft.VisualStudio.Services.WebApi.Patch.Json.JsonPatchOperation()
+                    new JsonPatchOperation()
                     {
-                        Operation = Microsoft.VisualStudio.Services.WebApi.Patch.Operation.Add,
+                        Operation = Operation.Add,
                         Path = "/fields/System.Description",
                         Value = request.Description
                     }
@@ -765,7 +767,7 @@ namespace EvreTix.Core.Common.DevOps
              // The date literal format depends on the "Env" setting. "LDV" sends day-first dates
              // and every other value sends month-first, so the same request can match different
              // ranges in different environments.
-             if (Microsoft.Extensions.Configuration.ConfigurationBinder.GetValue<string>(_config, "Env") == "LDV") 
+             if (_config.GetValue<string>("Env") == "LDV") 
             {
                 queryStr += $"And [System.ChangedDate] >= '{request.FromDate.ToString("dd/MM/yyyy")}' AND [System.ChangedDate] <= '{request.ToDate.ToString("dd/MM/yyyy")}' ";
             }else
@@ -936,8 +938,8 @@ namespace EvreTix.Core.Common.DevOps
 
                 // The feature is fetched only to check that the tree exists. UpdateWorkItem does
                 // not use it.
-                var epic = await GetFeature(client, request.SourceIssue);
-                if (epic == null)
+                var feature = await GetFeature(client, request.SourceIssue);
+                if (feature == null)
                 {
                     throw new Exception("Epic not found, please refresh the page");
                 }

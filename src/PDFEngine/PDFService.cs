@@ -37,13 +37,13 @@ namespace EvreTix.Core.Common.PDFEngine
         public PDFService(IRazorViewEngine razorViewEngine,
             ITempDataProvider tempDataProvider,
             IServiceProvider serviceProvider,
-            IWebHostEnvironment WebHostEnvironment,
+            IWebHostEnvironment webHostEnvironment,
             ILogger<PDFService> logger)
         {
             _razorViewEngine = razorViewEngine;
             _tempDataProvider = tempDataProvider;
             _serviceProvider = serviceProvider;
-            _env = WebHostEnvironment;
+            _env = webHostEnvironment;
             _logger = logger;
         }
         /// <summary>
@@ -88,7 +88,7 @@ namespace EvreTix.Core.Common.PDFEngine
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"{{MethodName}}: PDF File Conversion Failed...", "GenerateHTMLByView");
+                _logger.LogError(ex, "{MethodName}: PDF File Conversion Failed...", "GenerateHTMLByView");
                 throw;
             }
         }
@@ -109,7 +109,7 @@ namespace EvreTix.Core.Common.PDFEngine
                 {
                     GlobalSettings =
                     {
-                        PaperSize = (PechkinPaperSize)PaperKind.A4,
+                        PaperSize = PaperKind.A4,
                         Orientation = Orientation.Portrait,
                         DPI = 300,
                     },
@@ -127,11 +127,8 @@ namespace EvreTix.Core.Common.PDFEngine
                 // one margin gets zero or the option default for the others.
                 if (option != null)
                 {
-                    // These casts assume the option enums share numeric values with the
-                    // converter's enums; reordering either enum silently changes the paper size or
-                    // orientation.
-                    document.GlobalSettings.PaperSize = (PechkinPaperSize)option.PdfPageSize;
-                    document.GlobalSettings.Orientation = (Orientation)option.PdfPageOrientation;
+                    document.GlobalSettings.PaperSize = option.PdfPageSize;
+                    document.GlobalSettings.Orientation = option.PdfPageOrientation;
                     document.GlobalSettings.Margins = new MarginSettings()
                     {
                         Top = option.MarginTop,
@@ -172,7 +169,7 @@ namespace EvreTix.Core.Common.PDFEngine
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"{{MethodName}}: PDF File Conversion Failed...", "CreatePDFFromHTMLFile");
+                _logger.LogError(ex, "{MethodName}: PDF File Conversion Failed...", "CreatePDFFromHTMLFile");
                 throw;
             }
         }
@@ -186,19 +183,19 @@ namespace EvreTix.Core.Common.PDFEngine
         {
             try
             {
-                string _rootPath = Path.Combine(_env.ContentRootPath, folderName);
-                if (!Directory.Exists(_rootPath))
+                string rootPath = Path.Combine(_env.ContentRootPath, folderName);
+                if (!Directory.Exists(rootPath))
                 {
-                    Directory.CreateDirectory(_rootPath);
+                    Directory.CreateDirectory(rootPath);
                 }
                 // An existing file with the same name is overwritten. The folder is relative to
                 // the content root.
-                File.WriteAllText(Path.Combine(_rootPath, filename), htmlString);
+                File.WriteAllText(Path.Combine(rootPath, filename), htmlString);
                 return true;
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"{{MethodName}}: PDF File Creation Failed...", "CreatePDFFile");
+                _logger.LogError(ex, "{MethodName}: PDF File Creation Failed...", "CreatePDFFile");
                 throw;
             }
         }
@@ -213,15 +210,15 @@ namespace EvreTix.Core.Common.PDFEngine
         {
             try
             {
-                string _rootPath = Path.Combine(_env.ContentRootPath, folderName);
-                if (!Directory.Exists(_rootPath))
+                string rootPath = Path.Combine(_env.ContentRootPath, folderName);
+                if (!Directory.Exists(rootPath))
                 {
-                    Directory.CreateDirectory(_rootPath);
+                    Directory.CreateDirectory(rootPath);
                 }
 
                 // FileMode.Create truncates any existing file, so a shorter PDF never leaves old
                 // bytes behind.
-                using (var fs = new FileStream(Path.Combine(_rootPath, filename), FileMode.Create, FileAccess.Write))
+                using (var fs = new FileStream(Path.Combine(rootPath, filename), FileMode.Create, FileAccess.Write))
                 {
                     fs.Write(byteData, 0, byteData.Length);
                 }
@@ -229,7 +226,7 @@ namespace EvreTix.Core.Common.PDFEngine
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"{{MethodName}}: PDF File Creation Failed...", "CreatePDFFile");
+                _logger.LogError(ex, "{MethodName}: PDF File Creation Failed...", "CreatePDFFile");
                 throw;
             }
         }
@@ -240,18 +237,18 @@ namespace EvreTix.Core.Common.PDFEngine
         {
             try
             {
-                string _rootPath = Path.Combine(_env.ContentRootPath, folderName);
-                if (Directory.Exists(_rootPath))
+                string rootPath = Path.Combine(_env.ContentRootPath, folderName);
+                if (Directory.Exists(rootPath))
                 {
                     // A missing folder or missing file is not an error; File.Delete does nothing
                     // when the file is absent, so the method returns true either way.
-                    File.Delete(_rootPath + "/" + filename);
+                    File.Delete(rootPath + "/" + filename);
                 }
                 return true;
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"{{MethodName}}: PDF File Deletion Failed...", "DeletePDFFile");
+                _logger.LogError(ex, "{MethodName}: PDF File Deletion Failed...", "DeletePDFFile");
                 throw;
             }
         }
@@ -277,7 +274,7 @@ namespace EvreTix.Core.Common.PDFEngine
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"{{MethodName}}: PDF Conversion Failed...", "GeneratePDFByDoc");
+                _logger.LogError(ex, "{MethodName}: PDF Conversion Failed...", "GeneratePDFByDoc");
                 throw;
             }
         }
@@ -305,7 +302,7 @@ namespace EvreTix.Core.Common.PDFEngine
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"{{MethodName}}: PDF Conversion Failed...", "GeneratePDFByDoc");
+                _logger.LogError(ex, "{MethodName}: PDF Conversion Failed...", "GeneratePDFByDoc");
                 throw;
             }
         }
@@ -320,7 +317,7 @@ namespace EvreTix.Core.Common.PDFEngine
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"{{MethodName}}: PDF Conversion Failed...", "GeneratePDFByDoc");
+                _logger.LogError(ex, "{MethodName}: PDF Conversion Failed...", "GeneratePDFByDoc");
                 throw;
             }
         }
@@ -373,7 +370,7 @@ namespace EvreTix.Core.Common.PDFEngine
                     }
                 }
             }
-            throw new System.IO.FileFormatException($"ParseImageFormat({format}) error: SKEncodedImageFormat not found");
+            throw new FileFormatException($"ParseImageFormat({format}) error: SKEncodedImageFormat not found");
         }
 
         protected async Task<string> ConvertDocToHtml(string docPath, Dictionary<string, string>? parameters = null, Dictionary<string, byte[]>? images = null, List<TableData>? tableDatas = null, string? additionalCss = null)
@@ -437,7 +434,6 @@ namespace EvreTix.Core.Common.PDFEngine
                 var htmlContent = "";
                 using (var document = WordprocessingDocument.Open(temp, true))
                 {
-                    var imageCounter = 0;
                     var title = "";
 
                     if (images != null)
@@ -495,7 +491,6 @@ namespace EvreTix.Core.Common.PDFEngine
                         RestrictToSupportedNumberingFormats = false,
                         ImageHandler = imageInfo =>
                         {
-                            ++imageCounter;
                             // ContentType is expected as "type/subtype"; a value without a slash
                             // throws here and aborts the whole conversion.
                             var extension = imageInfo.ContentType.Split('/')[1].ToLower();
@@ -622,7 +617,6 @@ namespace EvreTix.Core.Common.PDFEngine
                 docStream.Seek(0, SeekOrigin.Begin);
                 using (WordprocessingDocument document = WordprocessingDocument.Open(docStream, true))
                 {
-                    var imageCounter = 0;
                     var title = "";
 
                     if (images != null)
@@ -671,7 +665,6 @@ namespace EvreTix.Core.Common.PDFEngine
                         RestrictToSupportedNumberingFormats = false,
                         ImageHandler = imageInfo =>
                         {
-                            ++imageCounter;
                             var extension = imageInfo.ContentType.Split('/')[1].ToLower();
 
                             if (extension == "tiff" || extension == "gif" || extension == "bmp")

@@ -40,31 +40,31 @@ namespace EvreTix.Core.Common.PDFEngine
             // the run holding this code, and walks to the neighbouring runs from there.
             var currentRun = field.Parent as Run;
             var beginFieldRun = currentRun?.PreviousSibling<Run>();
-            var fieldCodeRun = currentRun?.NextSibling<Run>();
-            var beginEndFieldRun = fieldCodeRun?.NextSibling<Run>();
-            var separateRun = beginEndFieldRun?.NextSibling<Run>();
-            var sibiling = separateRun?.NextSibling<Run>();
+            var separateFieldRun = currentRun?.NextSibling<Run>();
+            var fieldResultRun = separateFieldRun?.NextSibling<Run>();
+            var afterResultRun = fieldResultRun?.NextSibling<Run>();
+            var nextRun = afterResultRun?.NextSibling<Run>();
 
             currentRun?.Remove();
-            fieldCodeRun?.Remove();
+            separateFieldRun?.Remove();
 
             // The field's end run follows the result run, or a separate closing » run.
-            (separateRun?.InnerText == "»" ? sibiling : separateRun)?.Remove();
+            (afterResultRun?.InnerText == "»" ? nextRun : afterResultRun)?.Remove();
 
             // When the result run shows the «name» placeholder, the field-begin run is removed;
             // otherwise a separate closing » run is removed instead.
-            if (!string.IsNullOrEmpty(beginEndFieldRun?.InnerText) && beginEndFieldRun.InnerText.Contains("«") && beginEndFieldRun.InnerText.Contains("»"))
+            if (!string.IsNullOrEmpty(fieldResultRun?.InnerText) && fieldResultRun.InnerText.Contains("«") && fieldResultRun.InnerText.Contains("»"))
             {
                 beginFieldRun?.Remove();
             }
-            else if (separateRun?.InnerText == "»")
+            else if (afterResultRun?.InnerText == "»")
             {
-                separateRun?.Remove();
+                afterResultRun?.Remove();
             }
 
             // The replacement text is written into the result run, which is kept, so it keeps the
             // formatting of the displayed placeholder.
-            var fieldResultText = beginEndFieldRun?.GetFirstChild<Text>();
+            var fieldResultText = fieldResultRun?.GetFirstChild<Text>();
             if (fieldResultText != null)
                 fieldResultText.Text = replacementText ?? string.Empty;
         }
@@ -73,16 +73,16 @@ namespace EvreTix.Core.Common.PDFEngine
             string? fieldText = field.Text;
             // The name ends at the first backslash, so switches such as a format switch after the
             // name are dropped.
-            var showIndex = fieldText.IndexOf("\\");
+            var switchIndex = fieldText.IndexOf("\\");
             var endIndex = 0;
-            if (showIndex == -1)
+            if (switchIndex == -1)
             {
-                showIndex = 0;
+                switchIndex = 0;
                 endIndex = fieldText.Length;
             }
             else
             {
-                endIndex = showIndex;
+                endIndex = switchIndex;
             }
             // Skips the first 11 characters of the field code, " MERGEFIELD", before the name. A code
             // that ends or has its switch within them, such as " PAGE \* MERGEFORMAT ", is no merge

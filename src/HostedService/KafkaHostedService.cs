@@ -38,15 +38,13 @@ namespace EvreTix.Core.Common.HostedService
         private void ReadMessage(object? sender, ElapsedEventArgs e)
         {
             // Consume throws OperationCanceledException once StopAsync cancels, which ends the loop.
-            var cts = _cts;
-
             while (true)
             {
                 try
                 {
                     Console.WriteLine($"Kafka > {typeof(H)} > Reading new message from topic.");
 
-                    var consumerResult = consumer.Consume(cts.Token);
+                    var consumerResult = consumer.Consume(_cts.Token);
 
                     if (consumerResult.IsPartitionEOF)
                     {
@@ -58,18 +56,18 @@ namespace EvreTix.Core.Common.HostedService
 
                     var payload = JsonConvert.DeserializeObject<P>(consumerResult.Message.Value);
 
-                    var validConstructors = (from constructors in typeof(H).GetConstructors()
-                                             where constructors.GetParameters().Length > 0
-                                             orderby constructors.GetParameters().Length descending
-                                             select constructors);
+                    var validConstructors = (from constructor in typeof(H).GetConstructors()
+                                             where constructor.GetParameters().Length > 0
+                                             orderby constructor.GetParameters().Length descending
+                                             select constructor);
 
-                    var selectedContructor = validConstructors.FirstOrDefault();
+                    var selectedConstructor = validConstructors.FirstOrDefault();
 
-                    if (selectedContructor != null)
+                    if (selectedConstructor != null)
                     {
                         var dependencies = new List<object>();
 
-                        foreach (var param in selectedContructor.GetParameters())
+                        foreach (var param in selectedConstructor.GetParameters())
                         {
                             dependencies.Add(_provider.GetService(param.ParameterType));
                         }
@@ -99,7 +97,6 @@ namespace EvreTix.Core.Common.HostedService
         public Task StartAsync(CancellationToken cancellationToken)
         {
             var env = _configuration.GetValue<string>("Env");
-            var shortname = _configuration.GetValue<string>("ShortName");
             var attributes = typeof(P).GetCustomAttributes(typeof(KafkaMessage), false);
 
             var config = new ConsumerConfig

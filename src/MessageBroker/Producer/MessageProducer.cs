@@ -42,14 +42,13 @@ namespace EvreTix.Core.Common.MessageBroker.Producer
                    new ProducerBuilder<string, string>(config).Build();
 
             var env = _configuration.GetValue<string>("Env");
-            var shortName = _configuration.GetValue<string>("ShortName");
 
 
-            var msgBroker = (KafkaMessage[])typeof(P).GetCustomAttributes(typeof(KafkaMessage), false);
+            var attributes = (KafkaMessage[])typeof(P).GetCustomAttributes(typeof(KafkaMessage), false);
             var topic = $"{_options.ProjectName}-{env}-{typeof(P).FullName.Replace(".", "-")}";
-            if(msgBroker != null && msgBroker.Length > 0)
+            if(attributes != null && attributes.Length > 0)
             {
-                topic = $"{_options.ProjectName}-{env}-{msgBroker[0].Topic}";
+                topic = $"{_options.ProjectName}-{env}-{attributes[0].Topic}";
             }
 
             var message = new Message<string, string>

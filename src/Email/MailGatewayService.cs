@@ -67,12 +67,12 @@ public class MailGatewayService : IMailService
                 // The server option here is the gateway URL the form is posted to.
                 var response = await client.PostAsync(email.CustomizedOption ? _customOption.Server : _options.Value.Server, content);
                 var responseString = await response.Content.ReadAsStringAsync();
-                var response2 = JsonConvert.DeserializeObject<EmailGatewayResponse>(responseString);
+                var gatewayResponse = JsonConvert.DeserializeObject<EmailGatewayResponse>(responseString);
 
                 // The gateway reports failure in the body with Success 0, so the HTTP status alone
                 // is not checked.
-                if (response2.Success == 0)
-                    throw new Exception(response2.ErrDesc + " " + response2.TechErrDesc);
+                if (gatewayResponse.Success == 0)
+                    throw new Exception(gatewayResponse.ErrDesc + " " + gatewayResponse.TechErrDesc);
             }
             
         }

@@ -175,9 +175,9 @@ public class MailService : IMailService
 
         if (email.BCCs != null && email.BCCs.Count > 0)
         {
-            foreach (var cc in email.BCCs)
+            foreach (var bcc in email.BCCs)
             {
-                message.Bcc.Add(MailboxAddress.Parse(cc));
+                message.Bcc.Add(MailboxAddress.Parse(bcc));
             }
         }
 

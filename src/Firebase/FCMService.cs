@@ -12,9 +12,9 @@ namespace EvreTix.Core.Common.Firebase
         private readonly IHttpClientFactory _httpFactory; 
         private readonly IConfiguration _config;
 
-        public FCMService(IHttpClientFactory client, IConfiguration config, ILogger<FCMService> logger)
+        public FCMService(IHttpClientFactory factory, IConfiguration config, ILogger<FCMService> logger)
         {
-            _httpFactory = client;
+            _httpFactory = factory;
             _config = config;
             _logger = logger;
         }
@@ -35,7 +35,7 @@ namespace EvreTix.Core.Common.Firebase
                     using (HttpResponseMessage response = await client.PostAsync(serverUrl, content))
                     {
                         var resultResponse = await response.Content.ReadAsStringAsync();
-                        fcmResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<FCMResponse>(resultResponse);
+                        fcmResponse = JsonConvert.DeserializeObject<FCMResponse>(resultResponse);
                     }
                 }
             }
@@ -64,7 +64,7 @@ namespace EvreTix.Core.Common.Firebase
                     using (HttpResponseMessage response = await client.PostAsync(serverUrl, content))
                     {
                         var resultResponse = await response.Content.ReadAsStringAsync();
-                        fcmResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<FCMResponse>(resultResponse);
+                        fcmResponse = JsonConvert.DeserializeObject<FCMResponse>(resultResponse);
                     }
                 }
             }

@@ -8,7 +8,6 @@ using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Net.Http;
@@ -24,16 +23,16 @@ namespace EvreTix.Core.Common.OAuth
 
         private readonly IOptions<OAuthOptions> _option;
         private readonly IHttpClientFactory _httpClientFactory;
-        private readonly IHttpContextAccessor _env;
+        private readonly IHttpContextAccessor _httpContextAccessor;
 
         public AppleOAuthValidator(
             IOptions<OAuthOptions> option,
             IHttpClientFactory factory,
-            IHttpContextAccessor env)
+            IHttpContextAccessor httpContextAccessor)
         {
             this._option = option ?? throw new ArgumentNullException(nameof(option));
             this._httpClientFactory = factory ?? throw new ArgumentNullException(nameof(factory));
-            this._env = env ?? throw new ArgumentNullException(nameof(env));
+            this._httpContextAccessor = httpContextAccessor ?? throw new ArgumentNullException(nameof(httpContextAccessor));
         }
         public ExternalLogin LoginType => ExternalLogin.APPLE;
 
@@ -45,7 +44,7 @@ namespace EvreTix.Core.Common.OAuth
                 LoginType = LoginType
             };
 
-            AppleValidationResponse respRes = null;
+            AppleValidationResponse validationResponse = null;
             if (_option.Value == null || _option.Value.Apple == null)
             {
                 throw new ArgumentNullException("Option was not initialized");
@@ -54,13 +53,12 @@ namespace EvreTix.Core.Common.OAuth
             var privateKey = _option.Value.Apple.PrivateKey;
             var teamId = _option.Value.Apple.TeamId;
             var clientId = _option.Value.Apple.ClientId;
-            var KeyId = _option.Value.Apple.KeyId;
-            var BaseUrl = ConfigurationManager.AppSettings.Get("APIBaseUrl");
+            var keyId = _option.Value.Apple.KeyId;
             var now = DateTime.Now;
 
             var key = new ECDsaSecurityKey(new ECDsaCng(CngKey.Import(Convert.FromBase64String(privateKey), CngKeyBlobFormat.Pkcs8PrivateBlob)))
             {
-                KeyId = KeyId,
+                KeyId = keyId,
             };
 
             var creds = new SigningCredentials(key, SecurityAlgorithms.EcdsaSha256);
@@ -86,25 +84,23 @@ namespace EvreTix.Core.Common.OAuth
                     new KeyValuePair<string, string>("client_id", clientId),
                     new KeyValuePair<string, string>("client_secret", authToken),
                     new KeyValuePair<string, string>("grant_type", "authorization_code"),
-                    new KeyValuePair<string, string>("redirect_uri", _env.HttpContext.Request.Scheme + "://" + _env.HttpContext.Request.Host.ToString() + "/api/v1/oauth/apple-callback"),
+                    new KeyValuePair<string, string>("redirect_uri", _httpContextAccessor.HttpContext.Request.Scheme + "://" + _httpContextAccessor.HttpContext.Request.Host.ToString() + "/api/v1/oauth/apple-callback"),
                     new KeyValuePair<string, string>("code", req.Token)
                     });
                 requestContent.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                 var response = await client.PostAsync("https://appleid.apple.com/auth/token", requestContent);
-                respRes = JsonConvert.DeserializeObject<AppleValidationResponse>(response.Content.ReadAsStringAsync().Result);
+                validationResponse = JsonConvert.DeserializeObject<AppleValidationResponse>(response.Content.ReadAsStringAsync().Result);
             }
 
-            if (respRes.Token == null)
+            if (validationResponse.Token == null)
             {
-                throw new Exception(respRes.Error);
+                throw new Exception(validationResponse.Error);
             }
-            var decodedToken = new JwtSecurityTokenHandler().ReadJwtToken(respRes.Token);
+            var decodedToken = new JwtSecurityTokenHandler().ReadJwtToken(validationResponse.Token);
 
             if (decodedToken != null && decodedToken.Claims.Any())
             {
                 var email = decodedToken.Claims.FirstOrDefault(x => x.Type == "email");
-                var emailVerified = decodedToken.Claims.FirstOrDefault(x => x.Type == "email_verified");
-                var sub = decodedToken.Claims.FirstOrDefault(x => x.Type == "sub");
                 var timeEpoch = long.Parse(decodedToken.Claims.FirstOrDefault(x => x.Type == "auth_time").Value);
                 var authTime = DateTimeOffset.FromUnixTimeSeconds(timeEpoch).DateTime;
                 resp.Email = email != null ? email.Value : string.Empty;

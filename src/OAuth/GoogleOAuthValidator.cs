@@ -18,8 +18,7 @@ namespace EvreTix.Core.Common.OAuth
                 LoginType = LoginType
             };
 
-            GoogleJsonWebSignature.Payload validPayload = null;
-            validPayload = await GoogleJsonWebSignature.ValidateAsync(req.Token);
+            var validPayload = await GoogleJsonWebSignature.ValidateAsync(req.Token);
 
             if (validPayload != null)
             {

@@ -41,7 +41,6 @@ namespace EvreTix.Core.Common.Mvc
             {
                 case SkException skException:
                     {
-                        var messages = skException.Message;
                         code = skException.Code;
                         break;
                     }

@@ -237,14 +237,14 @@ public class AWSStorageService : IStorageService
 
                     // Anything other than the two public rights, including an unset value, keeps
                     // the object private.
-                    var cannedAcacceLevel = S3CannedACL.Private;
+                    var cannedAccessLevel = S3CannedACL.Private;
                     switch (item.AccessRight)
                     {
                         case AccessRight.PUBLIC_READ:
-                            cannedAcacceLevel = S3CannedACL.PublicRead;
+                            cannedAccessLevel = S3CannedACL.PublicRead;
                             break;
                         case AccessRight.PUBLIC_READWRITE:
-                            cannedAcacceLevel = S3CannedACL.PublicReadWrite;
+                            cannedAccessLevel = S3CannedACL.PublicReadWrite;
                             break;
                         default:
                             break;
@@ -257,7 +257,7 @@ public class AWSStorageService : IStorageService
                         StorageClass = S3StorageClass.Standard,
                         PartSize = ms.Length,
                         Key = item.KeyValue,
-                        CannedACL = cannedAcacceLevel,
+                        CannedACL = cannedAccessLevel,
                         ContentType = item.ContentType
                     };
 

@@ -80,7 +80,7 @@ public class AlicloudStorageService : IStorageService
         {
             using OssObject obj = client.GetObject(config.BucketName, item.KeyValue);
             response.Status = true;
-            var url = $"https://" + config.BucketName + "." + config.Endpoint + "/" + obj.Key;
+            var url = "https://" + config.BucketName + "." + config.Endpoint + "/" + obj.Key;
             using (var memoryStream = new MemoryStream())
             {
                 // The whole object is read into memory before returning, so large objects cost
@@ -106,7 +106,7 @@ public class AlicloudStorageService : IStorageService
         {
             using OssObject obj = client.GetObject(config.BucketName, item.KeyValue);
             response.Status = true;
-            var url = $"https://" + config.BucketName + "." + config.Endpoint + "/" + obj.Key;
+            var url = "https://" + config.BucketName + "." + config.Endpoint + "/" + obj.Key;
             var contentType = obj.Metadata.ContentType;
             // This stream is not disposed here; it is rewound so the caller reads from the start.
             var outputStream = new MemoryStream();
@@ -140,7 +140,7 @@ public class AlicloudStorageService : IStorageService
                 list = client.ListObjects(request);
                 foreach(var obj in list.ObjectSummaries)
                 {
-                    var url = $"https://" + config.BucketName + "." + config.Endpoint + "/" + obj.Key;
+                    var url = "https://" + config.BucketName + "." + config.Endpoint + "/" + obj.Key;
                     var itemName = obj.Key;
                     items.Add(new StorageItem { Url = url, Name = itemName });
                 }
@@ -268,7 +268,7 @@ public class AlicloudStorageService : IStorageService
                 // Metadata is set after completion because the multipart request carries none;
                 // cache headers and disposition default here.
                 client.ModifyObjectMeta(bucketName: config.BucketName, key: item.KeyValue, metadata: metadata);
-                var url = $"https://" + config.BucketName + "." + config.Endpoint + "/" + completeMultipartUploadResult.Key;
+                var url = "https://" + config.BucketName + "." + config.Endpoint + "/" + completeMultipartUploadResult.Key;
                 response.Status = true;
                 // ContentType in the result echoes the caller's value, while the stored object
                 // gets a type guessed from the key's extension.

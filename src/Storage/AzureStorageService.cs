@@ -72,8 +72,8 @@ namespace EvreTix.Core.Common.Storage
                 {
                     using (var stream = await blobClient.OpenReadAsync())
                     {
-                        var client = await blobClient.DownloadContentAsync();
-                        var contentType = client.Value.Details.ContentType;
+                        var download = await blobClient.DownloadContentAsync();
+                        var contentType = download.Value.Details.ContentType;
                         response.Status = true;
                         using (var memoryStream = new MemoryStream())
                         {
@@ -104,10 +104,10 @@ namespace EvreTix.Core.Common.Storage
                 // A missing blob is handled the same way as in GetAsync.
                 if (await blobClient.ExistsAsync())
                 {
-                    var client = await blobClient.DownloadStreamingAsync();
-                    using (var stream = client.Value)
+                    var download = await blobClient.DownloadStreamingAsync();
+                    using (var stream = download.Value)
                     {
-                        var contentType = client.Value.Details.ContentType;
+                        var contentType = download.Value.Details.ContentType;
                         response.Status = true;
 
                         // This stream is not disposed here. The caller owns ContentStream and must

@@ -7,9 +7,9 @@ public static class Extensions
 {
     public static IServiceCollection AddFabio(this IServiceCollection services)
     {
-        using (var scope = services.BuildServiceProvider())
+        using (var provider = services.BuildServiceProvider())
         {
-            var configuration = scope.GetService<IConfiguration>();
+            var configuration = provider.GetService<IConfiguration>();
             services.Configure<FabioOptions>(configuration.GetSection("fabio"));
         }
         services.AddTransient<FabioMessageHandler>();

@@ -77,7 +77,6 @@ namespace EvreTix.Core.Common.PDFEngine
             var endIndex = 0;
             if (switchIndex == -1)
             {
-                switchIndex = 0;
                 endIndex = fieldText.Length;
             }
             else
